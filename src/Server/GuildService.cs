@@ -873,7 +873,7 @@ namespace SocialSystem.Server
                 case GuildResult.NotAllowed:
                     _messenger.Notice(session, "socialsystem_msg_guild_not_allowed");
                     break;
-                case GuildResult.NameInvalid:
+                case GuildResult.InvalidName:
                     _messenger.Notice(session, "socialsystem_msg_guild_name_invalid",
                         3.ToString(),
                         24.ToString());

@@ -76,7 +76,7 @@ namespace SocialSystem.Server
         /// out-of-range byte that nothing else understands.
         /// </summary>
         public static InviteFilter SanitizeInviteFilter(int raw) =>
-            raw < 0 || raw > (int)InviteFilter.GuildOnly ? InviteFilter.Off : (InviteFilter)raw;
+            raw < 0 || raw > (int)InviteFilter.Nobody ? InviteFilter.Everyone : (InviteFilter)raw;
 
         public Party GetParty(long playerId) => _partyByPlayer.TryGetValue(playerId, out var party) ? party : null;
 

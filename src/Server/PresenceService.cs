@@ -18,14 +18,14 @@ internal sealed class PresenceService
         _canSee = canSee;
     }
 
-    /// <summary>Only Away and Busy may be chosen; any other value falls back to Online.</summary>
+    /// <summary>Only Away and Invisible may be chosen; any other value falls back to Online.</summary>
     public static PresenceStatus SanitizeChosenStatus(int raw)
     {
-        // Anything other than Away or Busy becomes Online, so Invisible can never be chosen
-        // through this path. A raw value of -3, for example, yields Online.
+        // Anything other than Away or Invisible becomes Online. A raw value of -3, for example,
+        // yields Online.
         return raw switch
         {
-            (int)PresenceStatus.Away or (int)PresenceStatus.Busy => (PresenceStatus)raw,
+            (int)PresenceStatus.Away or (int)PresenceStatus.Invisible => (PresenceStatus)raw,
             _ => PresenceStatus.Online
         };
     }

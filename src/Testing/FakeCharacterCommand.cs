@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using SeldaTra.Commands;
+using M2Core.Commands;
 using SocialSystem.Client;
 using SocialSystem.Core;
 using SocialSystem.Networking;

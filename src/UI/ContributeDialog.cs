@@ -1,5 +1,5 @@
 using System;
-using SeldaTra.Content;
+using M2Core.Content;
 using SocialSystem.Core.Guilds;
 using SocialSystem.Localization;
 using SocialSystem.UI.Gamepad;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using SeldaTra.UI;
+using M2Core.UI;
 using SocialSystem.UI.Gamepad;
 
 namespace SocialSystem.UI

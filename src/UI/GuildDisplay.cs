@@ -2,7 +2,7 @@ using System;
 using SocialSystem.Client;
 using SocialSystem.Core.Guilds;
 using SocialSystem.Localization;
-using SeldaTra.Content;
+using M2Core.Content;
 using UnityEngine;
 
 namespace SocialSystem.UI

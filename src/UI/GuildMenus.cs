@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using SocialSystem.Client;
 using SocialSystem.Core.Guilds;
 using SocialSystem.Localization;
-using SeldaTra.UI;
+using M2Core.UI;
 
 namespace SocialSystem.UI
 {

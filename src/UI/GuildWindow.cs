@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SeldaTra.UI;
+using M2Core.UI;
 using SocialSystem.Client;
 using SocialSystem.Core.Guilds;
 using SocialSystem.Localization;

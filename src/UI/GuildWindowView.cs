@@ -1,4 +1,4 @@
-using SeldaTra.UI;
+using M2Core.UI;
 using SocialSystem.Core.Guilds;
 using UnityEngine;
 using UnityEngine.UI;

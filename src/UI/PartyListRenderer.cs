@@ -5,7 +5,7 @@ using SocialSystem.Core;
 using SocialSystem.Localization;
 using UnityEngine;
 using UnityEngine.UI;
-using SeldaTra.UI;
+using M2Core.UI;
 
 namespace SocialSystem.UI
 {

@@ -136,11 +136,11 @@ namespace SocialSystem.UI
         }
 
         /// <summary>Right-click menu of a party member row, filtered to the available party actions.</summary>
-        private IReadOnlyList<SeldaTra.UI.UiMenuItem> MemberMenu(CharacterRef member)
+        private IReadOnlyList<M2Core.UI.UiMenuItem> MemberMenu(CharacterRef member)
         {
             var client = SocialClient.Instance;
             var party = client.Party;
-            var items = new List<SeldaTra.UI.UiMenuItem>();
+            var items = new List<M2Core.UI.UiMenuItem>();
             var isSelf = member.PlayerId == SocialClient.LocalPlayerId;
             // The local player's own row offers only Leave, and only inside a party; outside one
             // the menu is empty.
@@ -148,7 +148,7 @@ namespace SocialSystem.UI
             {
                 if (party.IsInParty)
                 {
-                    items.Add(new SeldaTra.UI.UiMenuItem(
+                    items.Add(new M2Core.UI.UiMenuItem(
                         Localization.SocialLocalization.T("socialsystem_ui_leave_party"), ConfirmLeave));
                 }
             }
@@ -157,28 +157,28 @@ namespace SocialSystem.UI
                 // Promotion is offered only for a member who is connected.
                 if (party.IsLeader(SocialClient.LocalPlayerId) && party.IsConnected(member.PlayerId))
                 {
-                    items.Add(new SeldaTra.UI.UiMenuItem(
+                    items.Add(new M2Core.UI.UiMenuItem(
                         Localization.SocialLocalization.T("socialsystem_ui_promote"), () => ConfirmPromote(member)));
                 }
                 // Unlike promotion, removal is offered for disconnected members too.
                 if (party.IsLeader(SocialClient.LocalPlayerId))
                 {
-                    items.Add(new SeldaTra.UI.UiMenuItem(
+                    items.Add(new M2Core.UI.UiMenuItem(
                         Localization.SocialLocalization.T("socialsystem_ui_kick"), () => ConfirmKick(member)));
                 }
                 // Messaging is offered for every other member, whatever the party role.
-                items.Add(new SeldaTra.UI.UiMenuItem(
+                items.Add(new M2Core.UI.UiMenuItem(
                     Localization.SocialLocalization.T("socialsystem_ui_message"),
                     () => SocialWindow.Instance.OpenConversationWith(member.PlayerId)));
                 if (!client.Friends.Contains(member.PlayerId))
                 {
-                    items.Add(new SeldaTra.UI.UiMenuItem(
+                    items.Add(new M2Core.UI.UiMenuItem(
                         Localization.SocialLocalization.T("socialsystem_ui_add_friend_title"),
                         () => client.SendFriendRequest(member.Name)));
                 }
                 if (client.Guild.CanInvite(member.PlayerId))
                 {
-                    items.Add(new SeldaTra.UI.UiMenuItem(
+                    items.Add(new M2Core.UI.UiMenuItem(
                         Localization.SocialLocalization.T("socialsystem_ui_guild_invite"),
                         () => client.Guild.Invite(member.PlayerId)));
                 }

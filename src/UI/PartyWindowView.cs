@@ -1,6 +1,6 @@
 // PartyWindowView.cs - UI construction of the party window: header with title and icon buttons,
 // members header with the invite button, members list and dialogs.
-using SeldaTra.UI;
+using M2Core.UI;
 using SocialSystem.Core;
 using SocialSystem.Localization;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SeldaTra.UI;
+using M2Core.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

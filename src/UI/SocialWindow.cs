@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using SeldaTra.UI;
+using M2Core.UI;
 using SocialSystem.Client;
 using SocialSystem.Core;
 using SocialSystem.Localization;

@@ -2,7 +2,7 @@ using System;
 using SocialSystem.Client;
 using SocialSystem.Localization;
 using SocialSystem.UI.Gamepad;
-using SeldaTra.UI;
+using M2Core.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

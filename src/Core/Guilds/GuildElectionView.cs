@@ -61,7 +61,7 @@ namespace SocialSystem.Core.Guilds
         public long LongEnoughFrom { get; }
 
         /// <summary>The petition phase is running and the viewer meets every criterion.</summary>
-        public bool CanPetition => Phase == ElectionPhase.Petition && Criteria == PetitionCriteria.All;
+        public bool CanPetition => Phase == ElectionPhase.None && Criteria == PetitionCriteria.All;
 
         /// <summary>
         /// Views made through WithViewer keep this same list instance, so the original and every

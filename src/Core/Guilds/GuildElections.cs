@@ -44,7 +44,7 @@ namespace SocialSystem.Core.Guilds
         public static long MemberFrom(GuildMember member, GuildSettings settings)
         {
             // Zero for anyone who is not a Recruit: the row then has no date to show.
-            return member.Rank == GuildRank.Recruit ? member.JoinedAt + settings.NewcomerSeconds : 0L;
+            return member.Rank == GuildRank.Newcomer ? member.JoinedAt + settings.NewcomerSeconds : 0L;
         }
 
         public static int EligibleAccounts(Guild guild, ElectionSettings settings, long now)

@@ -144,7 +144,7 @@ namespace SocialSystem.Core.Guilds
                             int rank = reader.ReadInt32();
                             // This range check relies on Recruit and Jarl being the lowest and
                             // highest rank values.
-                            if (rank < (int)GuildRank.Recruit || rank > (int)GuildRank.Jarl)
+                            if (rank < (int)GuildRank.Newcomer || rank > (int)GuildRank.Jarl)
                             {
                                 throw new InvalidDataException($"unknown rank {rank}");
                             }

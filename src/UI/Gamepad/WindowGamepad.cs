@@ -1,4 +1,4 @@
-using SeldaTra.UI;
+using M2Core.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

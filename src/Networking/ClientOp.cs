@@ -1,0 +1,40 @@
+namespace SocialSystem.Networking
+{
+    /// <summary>Requests a client sends to the server; the package starts with the number.</summary>
+    public enum ClientOp
+    {
+        Hello,
+        SetPresence,
+        WatchFriends,
+        FriendRequest,
+        FriendRespond,
+        FriendRemove,
+        PartyInviteByName,
+        PartyInviteById,
+        PartyRespond,
+        PartyLeave,
+        PartyKick,
+        PartyPromote,
+        DirectMessage,
+        PartyChat,
+        SetInviteFilter,
+        ReadyCheckStart,
+        ReadyCheckRespond,
+        GuildChat,
+        GuildCreate,
+        GuildInviteById,
+        GuildInviteByName,
+        GuildRespond,
+        GuildLeave,
+        GuildKick,
+        GuildSetRank,
+        GuildTransfer,
+        GuildSetMessage,
+        GuildDisband,
+        GuildAdmin,
+        GuildContribute,
+        GuildElectionPetition,
+        GuildElectionStand,
+        GuildElectionVote
+    }
+}
