@@ -99,12 +99,12 @@ namespace SocialSystem.Client
                     }
                 }
 
-                foreach (GuildMemberView guildMember in Guild.MembersView)
+                foreach (GuildMemberView guildMember in Guild.Guild.Members)
                 {
                     long id = guildMember.Character.PlayerId;
                     // Guild members appear only while online. Party members appear regardless of
                     // presence.
-                    if (guildMember.IsOnline && id != LocalPlayerId && yielded.Add(id))
+                    if (IsOnline(id) && id != LocalPlayerId && yielded.Add(id))
                     {
                         yield return guildMember.Character;
                     }

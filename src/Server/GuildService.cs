@@ -351,7 +351,9 @@ namespace SocialSystem.Server
                 {
                     // A guild committed here skips the stale check below, so its members get one
                     // election push in this pass, not two.
-                    Commit(Snapshot.Of(guild), guild.Id, "socialsystem_msg_guild_left_self", "socialsystem_msg_guild_left");
+                    var before = Snapshot.Of(guild);
+                    Book.AdvanceElection(guild, settings, now);
+                    Commit(before, guild.Id, "socialsystem_msg_guild_left_self", "socialsystem_msg_guild_left");
                     continue;
                 }
                 // A guild leaves its rest or gains an eligible member without

@@ -378,7 +378,7 @@ namespace SocialSystem.Server
             if (!TryGetVirtualSession(sessionId, out var session)) return;
             session!.VirtualLevel = level;
             session.VirtualPrestige = prestige;
-            _presence.Publish(session, force: true);
+            _presence.Publish(session);
         }
 
         public void SetVirtualVitals(long sessionId, MemberVitals vitals)

@@ -89,7 +89,7 @@ namespace SocialSystem.UI
             if (_root != null)
             {
                 // If the portrait is gone by now, the circle shows again
-                ShowFace(PortraitStudio.Get(_appearance));
+                ShowFace(PortraitStudio.Get(_appearance, null));
             }
         }
 

@@ -634,7 +634,7 @@ namespace SocialSystem.UI
                 {
                     // An invalid name only shows a notification. Create is never called, and the
                     // player has to reopen the dialog.
-                    if (GuildRules.ValidateName(name) != GuildNameError.None)
+                    if (GuildRules.ValidateName(name) != GuildResult.Ok)
                         Notifications.Show("socialsystem_msg_guild_name_invalid", 3, 24);
                     else SocialClient.Instance.Guild.Create(name);
                 });

@@ -37,7 +37,7 @@ internal sealed class ReadyIndicator
         SocialUiFactory.Place(root, anchor, position, new Vector2(size, size));
 
         var icon = SocialUiFactory.CreateImage(root.transform, "Icon", Color.white,
-            SocialUiFactory.Center, Vector2.zero, new Vector2(size, size), SocialIcons.Check, raycast: false);
+            SocialUiFactory.Center, Vector2.zero, new Vector2(size, size), SocialIcons.Check, raycastTarget: false);
         // The font size matches the icon and the box is a little larger so the glyph and its
         // outline are not clipped. For example, size 20 gives a 26×24 box.
         var pending = SocialUiFactory.CreateText(root.transform, "Pending", "?",

@@ -1,3 +1,4 @@
+using M2Core.UI;
 using UnityEngine;
 
 namespace SocialSystem.UI

@@ -43,7 +43,7 @@ namespace SocialSystem.Core.Guilds
         /// <summary>When a <c>recruit</c> stops being one - for their row.</summary>
         public static long MemberFrom(GuildMember member, GuildSettings settings)
         {
-            // Zero for anyone who is not a Recruit: the row then has no date to show.
+            // Zero for anyone who is not a Newcomer: the row then has no date to show.
             return member.Rank == GuildRank.Newcomer ? member.JoinedAt + settings.NewcomerSeconds : 0L;
         }
 

@@ -142,7 +142,7 @@ namespace SocialSystem.Core.Guilds
                             string memberName = ReadText(reader, MaxCharacterNameBytes);
                             string platformId = ReadText(reader, MaxPlatformIdBytes);
                             int rank = reader.ReadInt32();
-                            // This range check relies on Recruit and Jarl being the lowest and
+                            // This range check relies on Newcomer and Jarl being the lowest and
                             // highest rank values.
                             if (rank < (int)GuildRank.Newcomer || rank > (int)GuildRank.Jarl)
                             {
