@@ -102,9 +102,9 @@ namespace SocialSystem
         {
             try
             {
-                // UnpatchSelf removes only the patches made under this plugin's id. A failure is
-                // logged and not rethrown, so shutdown carries on.
-                _harmony?.UnpatchSelf();
+                // UnpatchAll with this plugin's id removes only the patches made under it. A failure
+                // is logged and not rethrown, so shutdown carries on.
+                _harmony?.UnpatchAll(PluginGuid);
             }
             catch (Exception e)
             {

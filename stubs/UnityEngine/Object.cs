@@ -10,7 +10,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -18,7 +17,7 @@ namespace UnityEngine
     public class Object
     {
         private static int s_nextId = 1;
-        private static readonly List<Object> s_pendingDestroy = new List<Object>();
+        private static readonly List<(Object obj, float due)> s_pendingDestroy = new List<(Object, float)>();
 
         internal bool m_destroyed;
         internal bool m_destroyQueued;
@@ -26,7 +25,6 @@ namespace UnityEngine
         private string m_name = string.Empty;
 
         public virtual string name { get => m_name; set => m_name = value ?? string.Empty; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
@@ -48,7 +46,7 @@ namespace UnityEngine
         {
             if (!obj || obj.m_destroyQueued) return;
             obj.m_destroyQueued = true;
-            s_pendingDestroy.Add(obj);
+            s_pendingDestroy.Add((obj, Time.time + t));
         }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
@@ -62,25 +60,24 @@ namespace UnityEngine
 
         internal static void ProcessPendingDestroys()
         {
-            while (s_pendingDestroy.Count > 0)
+            // OnDestroy handlers may queue more; those due now go in the same pass.
+            for (bool again = true; again;)
             {
-                var batch = s_pendingDestroy.ToArray();
-                s_pendingDestroy.Clear();
-                foreach (var o in batch) if (!o.m_destroyed) o.DestroyNow();
+                again = false;
+                foreach (var p in s_pendingDestroy.ToArray())
+                {
+                    if (p.due > Time.time) continue;
+                    s_pendingDestroy.Remove(p);
+                    if (!p.obj.m_destroyed) { p.obj.DestroyNow(); again = true; }
+                }
             }
         }
 
         // ---- find ----
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-            => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-            => FindAll(type, includeInactive).FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object => (T)FindAll(typeof(T), false).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
             => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
@@ -126,8 +123,8 @@ namespace UnityEngine
                 if (pair.Key is Component sc && !(sc is Transform))
                     CopyFields(sc, pair.Value, map);
             clone.name = srcGo.name + "(Clone)";
+            if (parent != null) clone.transform.SetParent(parent, worldStays);
             if (pose.HasValue) { clone.transform.position = pose.Value.Item1; clone.transform.rotation = pose.Value.Item2; }
-            if (parent != null) clone.transform.SetParent(parent, worldStays && !pose.HasValue ? true : pose.HasValue);
             clone.RefreshActivation();
             return map[original];
         }
@@ -137,7 +134,6 @@ namespace UnityEngine
             var go = new GameObject(src.name, src.transform is RectTransform);
             go.m_activeSelf = src.m_activeSelf;
             go.layer = src.layer;
-            go.tag = src.tag;
             map[src] = go;
             map[src.transform] = go.transform;
             go.transform.CopyLocalFrom(src.transform);
@@ -169,8 +165,12 @@ namespace UnityEngine
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
-                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                    // Unity copies public and [SerializeField] fields; the stand-ins' own auto-properties count as serialized too.
+                    bool standInProperty = t.Assembly == typeof(Object).Assembly && f.Name.EndsWith("k__BackingField");
+                    if (!f.IsPublic && !standInProperty && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    // Only runtime listeners exist here, and a copy never gets those: the clone keeps its own new event.
+                    if (typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType)) continue;
                     list.Add(f);
                 }
             }
