@@ -199,10 +199,8 @@ namespace BepInEx.Configuration
         /// <summary>When true every change of a value (and every new Bind) writes the file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
         public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
         public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
@@ -274,7 +272,6 @@ namespace BepInEx.Configuration
             {
                 SaveOnConfigSet = save;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every setting, sections and keys in alphabetical order.</summary>

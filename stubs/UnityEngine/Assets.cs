@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's rendering-side objects and assets (the engine and a GPU are not available here):
-// Canvas, CanvasGroup, CanvasRenderer, textures/sprites/materials/shaders/fonts, Camera, Light, RenderSettings,
+// Canvas, CanvasGroup, textures/sprites/materials/shaders/fonts, Camera, Light, RenderSettings,
 // Animator, renderers, Rigidbody, ScriptableObject and small utilities. They hold data; nothing is drawn.
 // A Camera "renders" by clearing its target texture to its background colour (no scene geometry is drawn).
 using System;

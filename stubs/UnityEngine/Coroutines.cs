@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's coroutine scheduler types (the engine is not available here):
-// Coroutine, YieldInstruction, WaitForSeconds(Realtime), WaitForEndOfFrame, WaitUntil/WaitWhile,
-// CustomYieldInstruction. EngineLoop steps the running coroutines once per frame.
+// Coroutine, YieldInstruction, WaitForSeconds(Realtime), WaitForEndOfFrame, CustomYieldInstruction. EngineLoop steps the running coroutines once per frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,7 +15,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -41,29 +39,6 @@ namespace UnityEngine
                 return false;
             }
         }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -94,7 +69,6 @@ namespace UnityEngine
                 case null: return true;
                 case WaitForSeconds _: return Time.time >= m_resumeAt;
                 case Coroutine c: return c.Done;
-                case AsyncOperation op: return op.isDone;
                 default: return true;
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Transform and RectTransform (the engine is not available here):
 // a real parent/child hierarchy with sibling order, local/world position, rotation and scale,
-// and the RectTransform anchor data with the rect computed from the parent's rect. No layout engine.
+// and the RectTransform anchor data with the rect computed from the parent's rect (layout: see UI.cs).
 using System.Collections;
 using System.Collections.Generic;
 

@@ -22,7 +22,7 @@ namespace SocialSystem.Core.Guilds
             int petitions, int petitionsNeeded, bool ownPetition, PetitionCriteria criteria,
             long memberFrom, long longEnoughFrom,
             List<long> candidates, int voters, int votes, bool onVoterList, long ownVote,
-            ElectionOutcome lastElection)
+            ElectionOutcome? lastElection)
         {
             GuildId = guildId;
             Phase = phase;
