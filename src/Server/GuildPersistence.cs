@@ -29,7 +29,7 @@ namespace SocialSystem.Server
             string dataDirectory = System.IO.Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "SocialSystem");
             GuildStore store = new GuildStore(dataDirectory, world.m_name, world.m_uid);
             if (store.Load())
-                Plugin.Log.LogInfo($"Loaded {store.Book.Guilds.Count} guild(s) from {store.FilePath}.");
+                Plugin.Log.LogInfo($"Loaded {store.Book.Guilds.Count} guild(s) from {store.RestoredFrom ?? store.FilePath}.");
             else
                 Plugin.Log.LogWarning($"Could not read the guild file {store.FilePath} ({store.LoadError}). Guilds are off until the next start, "
                     + "and the file is left untouched (the last versions are kept next to it as .1 to .3).");

@@ -72,7 +72,34 @@ namespace Host
 
         public void Frames(int count)
         {
-            for (int i = 0; i < count; i++) EngineLoop.RunFrame(FrameSeconds);
+            for (int i = 0; i < count; i++)
+            {
+                SyncTestCharacters();
+                EngineLoop.RunFrame(FrameSeconds);
+            }
+        }
+
+        private readonly Dictionary<string, Player> _testBodies = new Dictionary<string, Player>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The game puts a body into the world for every connected player; the plug-in's test characters get theirs
+        /// the same way, on their circle around the local player, and lose it when they go offline.
+        /// </summary>
+        private void SyncTestCharacters()
+        {
+            if (Player == null || Game.instance == null) return;
+            var online = SocialSystem.Testing.VirtualCharacters.All.Where(c => c.IsOnline).ToDictionary(c => c.Character.Name);
+            foreach (string name in _testBodies.Keys.Where(n => !online.ContainsKey(n)).ToList())
+            {
+                UnityEngine.Object.Destroy(_testBodies[name].gameObject);
+                _testBodies.Remove(name);
+            }
+            foreach (var c in online.Values.Where(c => !_testBodies.ContainsKey(c.Character.Name)))
+            {
+                float angle = c.MapSlot % 8 * 45f * Mathf.Deg2Rad;
+                Vector3 at = Player.transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * 6f;
+                _testBodies[c.Character.Name] = Game.instance.SpawnRemotePlayer(c.SessionId, c.Character.PlayerId, c.Character.Name, at, true);
+            }
         }
 
         public void Wait(float seconds) => Frames(Math.Max(1, (int)Math.Ceiling(seconds / FrameSeconds)));
@@ -102,7 +129,7 @@ namespace Host
                     Input.SimulateKeyDown(key);
                     break;
                 case ":button":
-                    ZInput.PressButton(rest);
+                    foreach (string button in rest.Split('+')) ZInput.PressButton(button.Trim());
                     break;
                 case ":click":
                     Click(rest);
@@ -116,9 +143,33 @@ namespace Host
                 case ":wait":
                     Wait(float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s) ? s : 1f);
                     return true;
+                case ":hit":
+                    Player.Damage(float.TryParse(rest, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float hp) ? hp : 1f, null);
+                    break;
                 case ":save":
                     ZNet.instance?.Save();
                     Game.instance?.SavePlayerProfile(false);
+                    break;
+                case ":config":
+                    SetConfig(rest);
+                    break;
+                case ":language":
+                    // The game's settings menu: choosing a language raises the change for everyone listening.
+                    Localization.instance.SetLanguage(rest);
+                    break;
+                case ":as":
+                    AdminAs(rest);
+                    break;
+                case ":zdo":
+                    // "<key>": what another mod reads off the local player's object data.
+                    ZDO zdo = Player != null ? Player.m_nview.GetZDO() : null;
+                    Say(zdo == null ? "no player" : zdo.GetInt(rest.GetStableHashCode(), out int value) ? $"{rest} = {value}" : $"{rest} is not set");
+                    return true;
+                case ":mapvisible":
+                    // "<test character> on|off": that player's choice to show their position on the map.
+                    string[] words = rest.Split(' ');
+                    if (words.Length == 2 && _testBodies.TryGetValue(words[0], out Player body)) ZNet.instance.SetRemotePlayer(body, words[1] == "on");
+                    else Say($"usage: :mapvisible <test character> on|off");
                     break;
                 case ":quit":
                     Quit();
@@ -138,6 +189,33 @@ namespace Host
         }
 
         private static void Say(string text) => System.Console.WriteLine("[Host] " + text);
+
+        /// <summary>"Section/Key = value": changes one of the plug-in's settings while it runs, as a config manager would.</summary>
+        private static void SetConfig(string line)
+        {
+            int slash = line.IndexOf('/'), eq = line.IndexOf('=');
+            var config = BepInEx.Bootstrap.Chainloader.PluginInfos[SocialSystem.Plugin.PluginGuid].Instance.Config;
+            var key = slash > 0 && eq > slash
+                ? new BepInEx.Configuration.ConfigDefinition(line.Substring(0, slash).Trim(), line.Substring(slash + 1, eq - slash - 1).Trim())
+                : null;
+            if (key == null || !config.ContainsKey(key)) { Say($"no setting \"{line}\""); return; }
+            config[key].SetSerializedValue(line.Substring(eq + 1));
+            Say($"{key.Section}/{key.Key} = {config[key].GetSerializedValue()}");
+        }
+
+        /// <summary>"&lt;test character&gt; socialsystem_guild &lt;sub&gt; [args]": that player (never an admin) sends the admin request.</summary>
+        private static void AdminAs(string line)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length < 3 || words[1] != "socialsystem_guild" || !SocialSystem.Testing.VirtualCharacters.TryGet(words[0], out var character)
+                || !Enum.TryParse(words[2], true, out SocialSystem.Networking.GuildAdminAction action)) { Say("usage: :as <test character> socialsystem_guild <sub> [args]"); return; }
+            SocialSystem.Testing.VirtualCharacters.Send(character, SocialSystem.Networking.ClientOp.GuildAdmin, pkg =>
+            {
+                pkg.Write((int)action);
+                pkg.Write(words.Length - 3);
+                foreach (string arg in words.Skip(3)) pkg.Write(arg);
+            });
+        }
 
         private static IEnumerable<GameObject> Active() =>
             EngineLoop.Roots().SelectMany(root => root.GetComponentsInChildren<Transform>(false)).Select(t => t.gameObject);
@@ -171,7 +249,8 @@ namespace Host
             {
                 var selectable = go.GetComponent<Selectable>();
                 if (selectable is Button or Toggle && !selectable.IsInteractable()) continue;
-                var handler = go.GetComponent<IPointerClickHandler>();
+                // A row's name label passes the click on to the row that holds it.
+                var handler = go.GetComponent<IPointerClickHandler>() ?? (selectable == null ? go.GetComponentInParent<IPointerClickHandler>() : null);
                 if (handler == null) continue;
                 var data = new PointerEventData(EventSystem.current) { button = button, clickCount = count };
                 handler.OnPointerClick(data);
@@ -220,6 +299,9 @@ namespace Host
             if (!string.IsNullOrEmpty(shown)) parts.Add($"\"{shown.Replace("\n", "\\n")}\"" + Colour(text != null ? text.color : tmp.color));
             var image = go.GetComponent<Image>();
             if (image != null && image.enabled && image.color != Color.white && image.color.a > 0f && shown == null) parts.Add("image" + Colour(image.color));
+            // An untinted picture (a portrait, an icon) is named by its sprite.
+            else if (image != null && image.enabled && image.color == Color.white && image.sprite != null && shown == null)
+                parts.Add("image " + (image.sprite.name.Length > 0 ? image.sprite.name : image.sprite.texture?.name));
             var selectable = go.GetComponent<Selectable>();
             if (selectable is Button) parts.Add(selectable.IsInteractable() ? "[button]" : "[button, disabled]");
             if (selectable is Toggle toggle) parts.Add(toggle.isOn ? "[x]" : "[ ]");

@@ -54,10 +54,15 @@ namespace M2Core.UI
         }
     }
 
-    /// <summary>Runs the stack's Escape handling every frame.</summary>
+    /// <summary>Runs the stack's Escape handling every frame, before the game reads the key.</summary>
+    [DefaultExecutionOrder(-1000)]
     internal sealed class UiRootDriver : MonoBehaviour
     {
-        private void Update() => UiWindowStack.Tick();
+        private void Update()
+        {
+            UiInputBlock.SpendGameKeys();
+            UiWindowStack.Tick();
+        }
     }
 
     public static class UiTheme

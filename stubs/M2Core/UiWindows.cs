@@ -70,11 +70,11 @@ namespace M2Core.UI
             return true;
         }
 
-        /// <summary>Called every frame: Escape on the keyboard, B on a controller.</summary>
+        /// <summary>Called every frame: Escape on the keyboard, B on a controller; a press the stack used is spent.</summary>
         internal static void Tick()
         {
-            if (ZInput.GetKeyDown(KeyCode.Escape)) Escape(false);
-            else if (ZInput.IsGamepadActive() && ZInput.GetButtonDown("JoyButtonB")) Escape(true);
+            if (ZInput.GetKeyDown(KeyCode.Escape)) { if (Escape(false)) Input.ResetInputAxes(); }
+            else if (ZInput.IsGamepadActive() && ZInput.GetButtonDown("JoyButtonB") && Escape(true)) ZInput.ResetButtonStatus("JoyButtonB");
         }
 
         private static int IndexOf(object owner)
@@ -239,5 +239,15 @@ namespace M2Core.UI
         public static void Pop(object holder) => Holders.Remove(holder);
 
         public static void Clear() => Holders.Clear();
+
+        // The game's keyboard actions; while a hold is on they read as released, so a key typed or
+        // submitted in a window does not also walk, open the chat, the map or the inventory.
+        private static readonly string[] GameKeys = { "Forward", "Backward", "Left", "Right", "Jump", "Use", "Inventory", "Chat", "Map" };
+
+        internal static void SpendGameKeys()
+        {
+            if (!IsBlocked) return;
+            foreach (string key in GameKeys) ZInput.ResetButtonStatus(key);
+        }
     }
 }

@@ -87,7 +87,7 @@ namespace UnityEngine
                 while (m_stack.Count > 0)
                 {
                     var top = m_stack.Peek();
-                    if (!top.MoveNext()) { m_stack.Pop(); continue; }
+                    if (!top.MoveNext()) { if (Done) return; m_stack.Pop(); continue; }
                     object cur = top.Current;
                     if (top is CustomYieldInstruction) { m_wait = null; return; }
                     if (cur is IEnumerator nested) { m_stack.Push(nested); continue; }

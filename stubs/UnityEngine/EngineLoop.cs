@@ -24,7 +24,8 @@ namespace UnityEngine
             Time.Advance(deltaTime);
             Input.BeginFrame();
             s_behaviours.RemoveAll(b => b.m_destroyed);
-            var live = s_behaviours.ToArray();
+            var live = s_behaviours.OrderBy(b => b.GetType().GetCustomAttributes(typeof(DefaultExecutionOrder), true)
+                .Cast<DefaultExecutionOrder>().Select(a => a.order).FirstOrDefault()).ToArray();
 
             foreach (var mb in live)
                 if (mb.isActiveAndEnabled && !mb.m_started) { mb.m_started = true; Messages.Send(mb, "Start"); }

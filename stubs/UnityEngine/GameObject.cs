@@ -10,6 +10,14 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+    /// <summary>Lower orders get Start/Update/LateUpdate earlier in the frame (0 by default).</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) { this.order = order; }
+        public int order { get; }
+    }
+
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {

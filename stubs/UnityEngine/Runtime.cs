@@ -58,6 +58,8 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKey(KeyCode key) => s_down.Contains(key);
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out var v) ? v : 0f;
+        /// <summary>Keys read as released for the rest of this frame.</summary>
+        public static void ResetInputAxes() => s_down.Clear();
 
         // ---- host side ----
         public static void SimulateKeyDown(KeyCode key) => s_pending.Add(key);

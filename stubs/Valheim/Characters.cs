@@ -84,7 +84,8 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     public static List<Player> s_players = new List<Player>();
 
-    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    /// <summary>Not serialized, so each copy of the prefab starts with its own.</summary>
+    [NonSerialized] public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public EffectList m_skillLevelupEffects = new EffectList();
     public float m_baseHP = 25f;
     public float m_maxCarryWeight = 300f;
@@ -283,7 +284,8 @@ public class SEMan
         StatusEffect se = GetStatusEffect(nameHash);
         if (se == null) return false;
         m_statusEffects.Remove(se);
-        if (!quiet && m_character == Player.m_localPlayer) GameLog.Line("Status", "- " + Localization.instance.Localize(se.m_name));
+        // Quiet only spares the message; the effect's icon leaves the status bar either way.
+        if (m_character == Player.m_localPlayer) GameLog.Line("Status", "- " + Localization.instance.Localize(se.m_name));
         return true;
     }
 

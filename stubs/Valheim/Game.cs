@@ -84,6 +84,35 @@ public class Game : MonoBehaviour
         ZInput.Initialize();
         m_playerProfile = new PlayerProfile(s_profileFilename);
         if (!m_playerProfile.Load()) m_playerProfile.Save();
+        if (m_playerPrefab == null) m_playerPrefab = MakePlayerPrefab();
+    }
+
+    /// <summary>
+    /// The player prefab: body, look, a rig with a head bone and a skinned mesh. It sits under an inactive
+    /// holder, like an asset outside the scene, so only its copies wake.
+    /// </summary>
+    private static GameObject MakePlayerPrefab()
+    {
+        var assets = new GameObject("_Prefabs");
+        assets.SetActive(false);
+        var go = new GameObject("Player");
+        go.transform.SetParent(assets.transform, false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<ZNetView>();
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<Player>().m_skillLevelupEffects = EffectList.Of("vfx_levelup", "sfx_levelup");
+        go.AddComponent<PlayerController>();
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
+        var body = new GameObject("body");
+        body.transform.SetParent(visual.transform, false);
+        body.AddComponent<SkinnedMeshRenderer>();
+        var head = new GameObject(HumanBodyBones.Head.ToString());
+        head.transform.SetParent(visual.transform, false);
+        head.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        return go;
     }
 
     private void OnDestroy()
@@ -97,16 +126,7 @@ public class Game : MonoBehaviour
     /// <summary>Puts the profile's character into the world as the local player.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        GameObject go = m_playerPrefab != null ? Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity) : null;
-        if (go == null)
-        {
-            go = new GameObject("Player");
-            go.transform.position = spawnPoint;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<VisEquipment>();
-            go.AddComponent<Player>().m_skillLevelupEffects = EffectList.Of("vfx_levelup", "sfx_levelup");
-            go.AddComponent<PlayerController>();
-        }
+        GameObject go = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
         player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());
@@ -116,6 +136,21 @@ public class Game : MonoBehaviour
         ZNetView nview = go.GetComponent<ZNetView>();
         if (ZNet.instance != null && nview != null && nview.IsValid()) ZNet.instance.SetCharacterID(nview.GetZDO().m_uid);
         player.OnSpawned();
+        return player;
+    }
+
+    /// <summary>
+    /// Puts another player's character into the world, as the game does for each connected player: its
+    /// object data belongs to that player's session, and the server lists it among the players.
+    /// </summary>
+    public Player SpawnRemotePlayer(long sessionId, long playerID, string name, Vector3 position, bool publicPosition)
+    {
+        ZNetView.m_initZDO = ZDOMan.instance != null ? ZDOMan.instance.CreateNewZDO(new ZDOID(sessionId, 1u), position) : null;
+        GameObject go = Instantiate(m_playerPrefab, position, Quaternion.identity);
+        ZNetView.m_initZDO = null;
+        Player player = go.GetComponent<Player>();
+        player.SetPlayerID(playerID, name);
+        if (ZNet.instance != null) ZNet.instance.SetRemotePlayer(player, publicPosition);
         return player;
     }
 
@@ -196,6 +231,10 @@ public class ZInput
         "JoyDPadUp:dpad_up", "JoyDPadDown:dpad_down", "JoyDPadLeft:dpad_left", "JoyDPadRight:dpad_right",
         "JoyLStick:ls", "JoyRStick:rs" };
 
+    private static readonly Dictionary<string, string> s_sameButton = new Dictionary<string, string>
+    {
+        ["JoyLBumper"] = "JoyTabLeft", ["JoyRBumper"] = "JoyTabRight",
+    };
     private static readonly Dictionary<string, int> s_pressFrame = new Dictionary<string, int>();
     private static readonly Dictionary<string, int> s_resetFrame = new Dictionary<string, int>();
     private static bool s_gamepadActive;
@@ -217,6 +256,8 @@ public class ZInput
     public static void PressButton(string name)
     {
         s_pressFrame[name] = Time.frameCount + 1;
+        // The bumpers also step the game's tabs; both names are the one button.
+        if (s_sameButton.TryGetValue(name, out string action)) s_pressFrame[action] = Time.frameCount + 1;
         if (name.StartsWith("Joy")) SetGamepadActive(true);
     }
 
@@ -347,10 +388,12 @@ public class Localization
     }
 }
 
-/// <summary>Prints what the game shows on screen, one line a message, rich-text tags removed.</summary>
+/// <summary>Prints what the game shows on screen, one line a message, rich-text tags removed (other
+/// text in angle brackets, such as "&lt;name&gt;" in a usage line, shows as it is).</summary>
 internal static class GameLog
 {
-    private static readonly Regex s_tags = new Regex("<[^>]*>");
+    private static readonly Regex s_tags = new Regex(
+        "</?(?:#[0-9A-Fa-f]{3,8}|(?:b|i|u|s|color|size|material|quad|sprite|sub|sup|mark|align|font|link|alpha|noparse)(?:[=\\s][^<>]*)?)>");
 
     public static void Line(string channel, string text)
         => System.Console.WriteLine($"[{channel}] {s_tags.Replace(text ?? string.Empty, string.Empty)}");

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public class InventoryGui : MonoBehaviour
@@ -88,7 +89,8 @@ public class InventoryGui : MonoBehaviour
         if (m_inventoryRoot.activeSelf) return;
         m_inventoryRoot.SetActive(true);
         if (Player.m_localPlayer != null) m_openInventoryEffects.Create(Player.m_localPlayer.transform.position, Quaternion.identity);
-        GameLog.Line("UI", "Inventory opened");
+        // The weight line the game shows under the grid, with the most the player can carry.
+        GameLog.Line("UI", "Inventory opened" + (Player.m_localPlayer != null ? $", max weight {Player.m_localPlayer.GetMaxCarryWeight():0}" : string.Empty));
     }
 
     public void Hide()
@@ -181,8 +183,9 @@ public class SplitDialog : MonoBehaviour
     {
         if (m_wired) return;
         m_wired = true;
-        m_okButton.onClick.AddListener(() => SplitAccepted?.Invoke());
-        m_cancelButton.onClick.AddListener(() => SplitCanceled?.Invoke());
+        // Either button answers the dialog, which then hides.
+        m_okButton.onClick.AddListener(() => { SplitAccepted?.Invoke(); SetActive(false); });
+        m_cancelButton.onClick.AddListener(() => { SplitCanceled?.Invoke(); SetActive(false); });
         m_splitSlider.onValueChanged.AddListener(_ => UpdateAmount());
     }
 
@@ -298,6 +301,29 @@ public class UIGroupHandler : MonoBehaviour
 
     /// <summary>Active, and no other active group has a higher priority.</summary>
     public bool HasFocus() => IsActive() && !s_groups.Exists(g => g != this && g.IsActive() && g.m_groupPriority > m_groupPriority);
+
+    // With the gamepad, the focused group keeps a selection inside it (its default element), the D-pad
+    // follows the selectables' links and A submits the selected one.
+    private void Update()
+    {
+        EventSystem events = EventSystem.current;
+        if (events == null || !ZInput.IsGamepadActive() || !HasFocus()) return;
+        GameObject selected = events.currentSelectedGameObject;
+        if (selected == null || !selected.activeInHierarchy || !selected.transform.IsChildOf(transform))
+        {
+            if (m_defaultElement != null && m_defaultElement.activeInHierarchy) events.SetSelectedGameObject(m_defaultElement);
+            return;
+        }
+        Navigation links = selected.GetComponent<Selectable>()?.navigation ?? default;
+        Selectable next = ZInput.GetButtonDown("JoyDPadUp") ? links.selectOnUp : ZInput.GetButtonDown("JoyDPadDown") ? links.selectOnDown
+            : ZInput.GetButtonDown("JoyDPadLeft") ? links.selectOnLeft : ZInput.GetButtonDown("JoyDPadRight") ? links.selectOnRight : null;
+        if (next != null && next.gameObject.activeInHierarchy) events.SetSelectedGameObject(next.gameObject);
+        else if (ZInput.GetButtonDown("JoyButtonA"))
+        {
+            ZInput.ResetButtonStatus("JoyButtonA");
+            selected.GetComponent<ISubmitHandler>()?.OnSubmit(new BaseEventData(events));
+        }
+    }
 }
 
 /// <summary>Presses the Button it sits on when its gamepad button (or key) goes down, and shows its hint
@@ -312,7 +338,8 @@ public class UIGamePad : MonoBehaviour
     internal static GameObject MakeHint(Transform parent, string zinputKey)
     {
         GameObject hint = ValheimUi.Make("gamepad_hint", parent, typeof(UIInputHint));
-        TMP_Text text = ValheimUi.Label("Text", hint.transform, $"<sprite=\"xbox\" name=\"{zinputKey}\">");
+        string sprite = ZInput.s_gamepadSpriteMap.TryGetValue(zinputKey, out var sprites) ? sprites["xbox"] : zinputKey;
+        TMP_Text text = ValheimUi.Label("Text", hint.transform, $"<sprite=\"xbox\" name=\"{sprite}\">");
         hint.GetComponent<UIInputHint>().m_gamepadHint = text.gameObject;
         hint.SetActive(false);
         return hint;

@@ -194,11 +194,11 @@ public class Chat : Terminal
     }
 
     // After every Update, so the enter press that opens the chat box does not also submit it (nor the
-    // press that sent a line open it again).
+    // press that sent a line open it again). An M2Core input block (a mod's field typing) keeps the press.
     private void LateUpdate()
     {
         if (HasFocus() || m_sentFrame == Time.frameCount || !ZInput.GetButtonDown("Chat") || Player.m_localPlayer == null
-            || Console.IsVisible()) return;
+            || Console.IsVisible() || M2Core.UI.UiInputBlock.IsBlocked) return;
         ZInput.ResetButtonStatus("Chat");
         m_hideTimer = 0f;
         m_chatWindow.gameObject.SetActive(true);

@@ -95,6 +95,15 @@ public class ZDOMan
         return zdo;
     }
 
+    /// <summary>The data of an object another session owns, under that session's id.</summary>
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position)
+    {
+        var zdo = new ZDO(uid, position);
+        zdo.SetOwner(uid.UserID);
+        m_objectsByID[uid] = zdo;
+        return zdo;
+    }
+
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out var zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo)
@@ -107,11 +116,19 @@ public class ZNetView : MonoBehaviour
 {
     /// <summary>While set, new views get no ZDO (local-only copies such as previews and effects).</summary>
     public static bool m_forceDisableInit;
+    /// <summary>While set, the next view takes this existing ZDO (an object another session created).</summary>
+    public static ZDO m_initZDO;
 
     private ZDO m_zdo;
 
     private void Awake()
     {
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+            return;
+        }
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
     }

@@ -233,6 +233,8 @@ public class ZNet : MonoBehaviour
     private Vector3 m_referencePosition;
     private bool m_publicReferencePosition = true;
     private float m_playerListTimer;
+    /// <summary>Players in the world whose session has no connection here (Game.SpawnRemotePlayer), with their map choice.</summary>
+    private readonly Dictionary<Player, bool> m_remotePlayers = new Dictionary<Player, bool>();
 
     /// <summary>Chooses the role of the next ZNet: server (listen or dedicated) with its world, or client.</summary>
     public static void SetServer(bool server, bool dedicated, World world)
@@ -481,7 +483,22 @@ public class ZNet : MonoBehaviour
                 m_position = peer.m_refPos,
             });
         }
+        foreach (var pair in new List<KeyValuePair<Player, bool>>(m_remotePlayers))
+        {
+            if (pair.Key == null) { m_remotePlayers.Remove(pair.Key); continue; }
+            m_players.Add(new PlayerInfo
+            {
+                m_name = pair.Key.GetPlayerName(),
+                m_host = string.Empty,
+                m_characterID = pair.Key.m_nview.GetZDO().m_uid,
+                m_publicPosition = pair.Value,
+                m_position = pair.Key.transform.position,
+            });
+        }
     }
+
+    /// <summary>Lists a player whose session has no connection here; publicPosition is their map choice.</summary>
+    public void SetRemotePlayer(Player player, bool publicPosition) => m_remotePlayers[player] = publicPosition;
 
     private void SendPlayerList()
     {
