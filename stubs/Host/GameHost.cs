@@ -308,6 +308,9 @@ namespace Host
             if (selectable is InputField field) parts.Add($"[input \"{field.text}\"{(field.isFocused ? ", focused" : "")}]");
             if (selectable is Slider slider) parts.Add($"[slider {slider.value}]");
             if (go.GetComponent<Canvas>() != null || go.GetComponent<ScrollRect>() != null) parts.Add(string.Empty);
+            // A panel straight on a canvas (a window) tells where it stands.
+            if (parts.Count > 0 && go.transform.parent?.GetComponent<Canvas>() != null && go.transform is RectTransform rect)
+                parts.Add($"at ({rect.anchoredPosition.x:0}, {rect.anchoredPosition.y:0})");
             return parts.Count == 0 ? null : go.name + " " + string.Join(" ", parts).Trim();
         }
 

@@ -30,6 +30,9 @@ namespace SocialSystem.Tests
             Assert.Contains("SocialSystem_Window", all);
             Assert.Contains("SocialSystem_PartyWindow", all);
             Assert.Contains("SocialSystem_GuildWindow", all);
+            // Each window docks in a place of its own beside the others.
+            var places = System.Text.RegularExpressions.Regex.Matches(all, @"SocialSystem_\w*Window .* (at \(.*\))");
+            Assert.Equal(3, new System.Collections.Generic.HashSet<string>(System.Linq.Enumerable.Select(places, m => m.Groups[1].Value)).Count);
             // Escape closes the top (guild) window only, then the others.
             string two = Between(output, ":screen 2", ":key Escape");
             Assert.Contains("SocialSystem_PartyWindow", two);
