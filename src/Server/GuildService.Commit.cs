@@ -19,13 +19,12 @@ namespace SocialSystem.Server
             var guild = Book.Find(guildId);
             // Null for a guild no longer in the book, which makes every former member a departure.
             var after = Snapshot.Of(guild);
-            // Joined, left or ranked anew: the relation to the guildmates may have changed.
-            var moved = new List<long>();
+            var removed = new List<long>();
             foreach (var entry in before.Members)
             {
                 if (after.Members.ContainsKey(entry.Key))
                     continue;
-                moved.Add(entry.Key);
+                removed.Add(entry.Key);
                 // Read before the index is rebuilt: only the old one still knows the account.
                 if (_members.TryGetValue(entry.Key, out var gone) && TryGetVerifiedSession(gone, out var session))
                 {
@@ -37,6 +36,8 @@ namespace SocialSystem.Server
             }
             Reindex();
 
+            // Joined, left or ranked anew: the relation to the guildmates may have changed.
+            var moved = new List<long>(removed);
             var changed = new HashSet<long>();
             foreach (var entry in after.Members)
             {
@@ -53,7 +54,6 @@ namespace SocialSystem.Server
 
             if (guild != null)
             {
-                var removed = before.Members.Keys.Where(playerId => !after.Members.ContainsKey(playerId)).ToList();
                 foreach (var member in guild.Members)
                 {
                     if (!TryGetVerifiedSession(member, out var mate))
