@@ -1,7 +1,6 @@
 // Stand-in for TextMesh Pro (TMPro; the package and its renderer are not available here): TMP_Text and
 // TextMeshProUGUI hold their text and style; the text bounds come from rough metrics (half an em a
 // character, 1.15 em a line, rich-text tags left out) placed by the alignment inside the rect.
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -42,17 +41,9 @@ namespace TMPro
         public FontStyles fontStyle { get => m_fontStyle; set => m_fontStyle = value; }
         public TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
 
-        private string Plain => m_richText ? Regex.Replace(m_text, "<[^>]*>", "") : m_text;
-        public float preferredWidth
-        {
-            get
-            {
-                float max = 0f;
-                foreach (var line in Plain.Split('\n')) max = Mathf.Max(max, line.Length * m_fontSize * 0.5f);
-                return max;
-            }
-        }
-        public float preferredHeight => Plain.Split('\n').Length * m_fontSize * 1.15f;
+        private string Plain => TextMetrics.Plain(m_text, m_richText);
+        public float preferredWidth => TextMetrics.Width(m_text, m_fontSize, m_richText);
+        public float preferredHeight => TextMetrics.Lines(m_text) * m_fontSize * 1.15f;
 
         // Bounds of the laid-out text in the rect's local space; updated by ForceMeshUpdate.
         public Bounds textBounds => m_textBounds;
