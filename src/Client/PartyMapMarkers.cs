@@ -14,7 +14,8 @@ namespace SocialSystem.Client
         /// </summary>
         public static void AppendPartyMembers(ZNet net, List<ZNet.PlayerInfo> playerList)
         {
-            if (!SocialConfig.ShowPartyOnMap)
+            // With sharing off the server sends no positions, so the last table it sent is stale.
+            if (!SocialConfig.ShowPartyOnMap || !SocialConfig.SharePartyPositions)
                 return;
 
             var client = SocialClient.Instance;

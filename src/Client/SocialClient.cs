@@ -102,9 +102,9 @@ namespace SocialSystem.Client
                 foreach (GuildMemberView guildMember in Guild.Guild.Members)
                 {
                     long id = guildMember.Character.PlayerId;
-                    // Guild members appear only while online. Party members appear regardless of
-                    // presence.
-                    if (IsOnline(id) && id != LocalPlayerId && yielded.Add(id))
+                    // Guild members appear only while online or while the ranks hide their presence,
+                    // as in CanMessage. Party members appear regardless of presence.
+                    if ((IsOnline(id) || Guild.HidesPresenceOf(id)) && id != LocalPlayerId && yielded.Add(id))
                     {
                         yield return guildMember.Character;
                     }

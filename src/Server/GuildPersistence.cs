@@ -44,7 +44,7 @@ namespace SocialSystem.Server
                 return;
             // The server's world-save step runs before the file is written.
             SocialServer.Instance.OnWorldSave();
-            Current.Save();
+            Save(Current);
         }
 
         public static void SaveIfDue(float now) => Current?.SaveIfDue(now);
@@ -52,8 +52,16 @@ namespace SocialSystem.Server
         public static void Unload()
         {
             // Saved before Current is dropped. If guilds were never loaded, nothing happens.
-            Current?.Save();
+            if (Current != null)
+                Save(Current);
             Current = null;
+        }
+
+        // A failed write is logged like a failed load; a book that was never loaded has no error to tell.
+        private static void Save(GuildStore store)
+        {
+            if (!store.Save() && store.LastSaveError != null)
+                Plugin.Log.LogWarning($"Could not save the guild file {store.FilePath} ({store.LastSaveError}).");
         }
     }
 }

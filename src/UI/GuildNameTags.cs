@@ -40,6 +40,7 @@ namespace SocialSystem.UI
             // Config toggles refresh all tags whatever the directory version is.
             SocialConfig.ShowGuildNamesChanged += RefreshAll;
             SocialConfig.GuildLevelsChanged += RefreshAll;
+            SocialConfig.GuildsEnabledChanged += RefreshAll;
         }
 
         // Тег — клон текста имени в шаблоне HUD игрока: меньше и выше имени.

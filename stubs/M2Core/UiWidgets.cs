@@ -62,6 +62,7 @@ namespace M2Core.UI
         {
             UiInputBlock.SpendGameKeys();
             UiWindowStack.Tick();
+            UiContextMenu.Tick();
         }
     }
 

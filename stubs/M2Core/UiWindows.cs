@@ -21,7 +21,8 @@ namespace M2Core.UI
 
         private static readonly List<Entry> Entries = new List<Entry>();
 
-        public static object Top { get { Prune(); return Entries.Count > 0 ? Entries[Entries.Count - 1].Owner : null; } }
+        /// <summary>An open context menu stands above every window.</summary>
+        public static object Top { get { Prune(); return UiContextMenu.IsOpen ? UiContextMenu.Owner : Entries.Count > 0 ? Entries[Entries.Count - 1].Owner : null; } }
         public static int Count { get { Prune(); return Entries.Count; } }
 
         /// <summary>Puts the window on top (again); <paramref name="back"/> gets true for a controller back press.</summary>
@@ -113,11 +114,18 @@ namespace M2Core.UI
         public float Width { get; set; } = 200f;
     }
 
-    /// <summary>One right-click menu at a time, built under the root canvas; a click beside it closes it.</summary>
+    /// <summary>
+    /// One right-click menu at a time, built under the root canvas; a click beside it closes it. A
+    /// controller moves between its enabled items with the D-pad or stick and chooses with A.
+    /// </summary>
     public static class UiContextMenu
     {
         private static GameObject _root;
         private static List<UiMenuItem> _items = new List<UiMenuItem>();
+        private static readonly List<GameObject> _rows = new List<GameObject>();
+
+        /// <summary>What the window stack sees on top while the menu is open.</summary>
+        internal static readonly object Owner = new object();
 
         public static bool IsOpen => _root != null;
         public static IReadOnlyList<UiMenuItem> Items => IsOpen ? _items : (IReadOnlyList<UiMenuItem>)Array.Empty<UiMenuItem>();
@@ -146,6 +154,27 @@ namespace M2Core.UI
             if (_root != null) UnityEngine.Object.Destroy(_root);
             _root = null;
             _items = new List<UiMenuItem>();
+            _rows.Clear();
+        }
+
+        // Called every frame before the windows read the controller; a press the menu used is spent.
+        internal static void Tick()
+        {
+            EventSystem events = EventSystem.current;
+            if (!IsOpen || events == null || !ZInput.IsGamepadActive()) return;
+            int current = _rows.IndexOf(events.currentSelectedGameObject);
+            int step = ZInput.GetButtonDown("JoyDPadDown") || ZInput.GetButtonDown("JoyLStickDown") ? 1
+                : ZInput.GetButtonDown("JoyDPadUp") || ZInput.GetButtonDown("JoyLStickUp") ? -1 : 0;
+            if (step != 0)
+            {
+                for (int i = current + step; i >= 0 && i < _rows.Count; i += step)
+                    if (_items[i].Enabled) { events.SetSelectedGameObject(_rows[i]); break; }
+            }
+            else if (current >= 0 && ZInput.GetButtonDown("JoyButtonA"))
+            {
+                ZInput.ResetButtonStatus("JoyButtonA");
+                Choose(_items[current]);
+            }
         }
 
         /// <summary>Chooses the enabled item with this label (case ignored): the menu closes, then its action runs.</summary>
@@ -212,6 +241,7 @@ namespace M2Core.UI
                 Text label = UiText.Create(row, item.Label, UiPlacement.Center(new Vector2(style.Width, style.ItemHeight)),
                     item.Enabled ? textStyle : textStyle.WithColor(style.DisabledTextColor));
                 UiAssets.Stretch(label.rectTransform, 4f);
+                _rows.Add(row.gameObject);
                 if (first == null && item.Enabled) first = row.gameObject;
             }
 

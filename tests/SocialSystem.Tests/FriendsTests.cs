@@ -213,5 +213,14 @@ namespace SocialSystem.Tests
             Assert.Contains("Bob received a message from Ann: m5", output);
             Assert.Contains("Bob received a message from Ann: m7", output);
         }
+
+        [Fact]
+        public void ANewcomerGuildmateIsMessagedByName()
+        {
+            string output = HostRun.Run(HostRun.WithFakes(new[] { "Gus" },
+                ":key J", ":click Action", ":type Wolves", ":click Members", ":click Invite", ":type Gus", ":key J", "/dm Gus hi guildmate", ":quit"));
+
+            Assert.Contains("Gus received a message from Ann: hi guildmate", HostRun.After(output, "/dm Gus hi guildmate"));
+        }
     }
 }

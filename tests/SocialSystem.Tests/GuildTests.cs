@@ -176,5 +176,15 @@ namespace SocialSystem.Tests
             Assert.Contains("Bob sees: Guild invitation sent to P20.", Reply(output, Fake("Bob", "invite P20")));
             Assert.Contains("Bob sees: Your guild already has 20 open invitations.", Reply(output, Fake("Bob", "invite P21")));
         }
+
+        [Fact]
+        public void AFailedSaveIsLogged()
+        {
+            string dir = HostRun.NewDir();
+            Directory.CreateDirectory(GuildFilePath(dir) + ".tmp");
+            string output = HostRun.Run(dir, "Ann", ":key J", ":click Action", ":type Wolves", ":save", ":quit");
+
+            Assert.Contains("[Warning:SocialSystem] Could not save the guild file " + GuildFilePath(dir), Reply(output, ":save"));
+        }
     }
 }

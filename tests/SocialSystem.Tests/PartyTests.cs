@@ -113,5 +113,26 @@ namespace SocialSystem.Tests
             Assert.False(SocialRelations.AcceptsInviteFrom(InviteFilter.Friends, partyOnly));
             Assert.False(SocialRelations.AcceptsInviteFrom(InviteFilter.Nobody, new RelationFacts(true, true, true, true, true)));
         }
+
+        [Fact]
+        public void GuildTagsGoWhenGuildsAreSwitchedOff()
+        {
+            string output = HostRun.Run(HostRun.WithFakes(new[] { "Cid" }, Fake("guild Cid create Wolves"), ":wait 1", ":screen",
+                ":config 3 - Guilds/Guilds enabled = false", ":wait 2", ":screen 2", ":quit"));
+
+            Assert.Contains("SocialSystem_GuildName \"Wolves\"", HostRun.After(output, ":screen"));
+            Assert.DoesNotContain("SocialSystem_GuildName \"Wolves\"", HostRun.After(output, ":screen 2"));
+        }
+
+        [Fact]
+        public void AHiddenMembersPinGoesWhenPositionsAreNoLongerShared()
+        {
+            string output = HostRun.Run(HostRun.WithFakes(new[] { "Bob" }, ":mapvisible Bob off", ":key P", ":click Invite", ":type Bob",
+                ":wait 1", ":screen", ":config 1 - Party/Share positions with party = false", ":wait 30", ":screen 2", ":quit"));
+
+            const string pin = "pin_Player image #9EB5FF\n    Name \"Bob\"";
+            Assert.Contains(pin, HostRun.After(output, ":screen"));
+            Assert.DoesNotContain(pin, HostRun.After(output, ":screen 2"));
+        }
     }
 }

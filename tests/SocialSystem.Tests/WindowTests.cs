@@ -144,5 +144,21 @@ namespace SocialSystem.Tests
             Assert.Contains("[Message] Friend request sent to Bob.", HostRun.After(output, ":type "));
             Assert.DoesNotContain("Cid", HostRun.After(output, ":type "));
         }
+
+        [Fact]
+        public void TheGamepadChoosesAnEnabledItemOfARowMenu()
+        {
+            string output = HostRun.Run(HostRun.WithFakes(new[] { "Bob" }, Fake("request Bob"), Fake("invite Bob"), ":click Yes",
+                ":key O", ":click Action_0", ":key O", ":wait 0.5", ":button JoyAltKeys+JoyButtonY", ":wait 0.3", ":button JoyDPadDown",
+                ":button JoyDPadDown", ":button JoyButtonX", ":button JoyButtonB", ":screen", ":button JoyButtonX", ":button JoyDPadDown",
+                ":button JoyButtonA", ":screen 2", ":quit"));
+
+            // B closed only the menu.
+            string closed = Between(output, ":screen", ":button JoyButtonX");
+            Assert.Contains("SocialSystem_Window", closed);
+            Assert.DoesNotContain("M2Core_ContextMenu", closed);
+            // "Invite to party" is disabled (Bob is in the party), so one step down reaches "Remove friend".
+            Assert.Contains("\"Remove Bob from your friends?\"", HostRun.After(output, ":screen 2"));
+        }
     }
 }
