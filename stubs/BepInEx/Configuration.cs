@@ -49,7 +49,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the value in the file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -73,26 +72,8 @@ namespace BepInEx.Configuration
             return v.CompareTo(MaxValue) > 0 ? MaxValue : v;
         }
 
-        public override bool IsValid(object value) => ((T)value).CompareTo(MinValue) >= 0 && ((T)value).CompareTo(MaxValue) <= 0;
         public override string ToDescriptionString() =>
             $"# Acceptable value range: From {ConfigText.ToText(MinValue)} to {ConfigText.ToText(MaxValue)}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("No acceptable values");
-            AcceptableValues = acceptableValues;
-        }
-
-        public T[] AcceptableValues { get; }
-
-        /// <summary>A value outside the list becomes the list's first value.</summary>
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => ConfigText.ToText(a)));
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -198,7 +179,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         /// <summary>When true every change of a value (and every new Bind) writes the file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
@@ -229,12 +209,6 @@ namespace BepInEx.Configuration
             }
             if (SaveOnConfigSet) Save();
             return entry;
-        }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(configDefinition, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
         }
 
         /// <summary>Reads the file again; bound values follow it (raising SettingChanged where they change).</summary>

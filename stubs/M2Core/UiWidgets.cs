@@ -343,7 +343,7 @@ namespace M2Core.UI
 
     public static class UiPanel
     {
-        /// <summary>A wooden panel; a draggable one moves with the mouse when dragged.</summary>
+        /// <summary>A wooden panel; nothing drags in the host, so <paramref name="draggable"/> changes nothing here.</summary>
         public static RectTransform CreateWood(Transform parent, UiPlacement placement, bool draggable = false)
         {
             RectTransform rt = UiAssets.NewRect("WoodPanel", parent, typeof(Image));
@@ -353,18 +353,7 @@ namespace M2Core.UI
             image.type = Image.Type.Sliced;
             image.color = UiTheme.Colors.Wood;
             image.raycastTarget = true;
-            if (draggable) rt.gameObject.AddComponent<UiDrag>();
             return rt;
-        }
-    }
-
-    /// <summary>Moves its rect by the pointer's movement while dragged.</summary>
-    internal sealed class UiDrag : MonoBehaviour, IDragHandler
-    {
-        public void OnDrag(PointerEventData eventData)
-        {
-            var rt = (RectTransform)transform;
-            rt.anchoredPosition += UiRoot.ScreenToCanvas(eventData.delta);
         }
     }
 }

@@ -23,7 +23,6 @@ namespace M2Core.UI
 
         /// <summary>An open context menu stands above every window.</summary>
         public static object Top { get { Prune(); return UiContextMenu.IsOpen ? UiContextMenu.Owner : Entries.Count > 0 ? Entries[Entries.Count - 1].Owner : null; } }
-        public static int Count { get { Prune(); return Entries.Count; } }
 
         /// <summary>Puts the window on top (again); <paramref name="back"/> gets true for a controller back press.</summary>
         public static void Open(object owner, RectTransform root, Action<bool> back)
@@ -44,7 +43,6 @@ namespace M2Core.UI
 
         public static void Close(object owner) => Entries.RemoveAll(e => e.Owner == owner);
 
-        public static bool IsOpen(object owner) => IndexOf(owner) >= 0;
         public static bool IsTop(object owner) => owner != null && Top == owner;
 
         /// <summary>True when <paramref name="a"/> is open and above <paramref name="b"/> (or b is not open).</summary>
@@ -261,14 +259,11 @@ namespace M2Core.UI
         private static readonly List<object> Holders = new List<object>();
 
         public static bool IsBlocked => Holders.Count > 0;
-        public static int Count => Holders.Count;
 
         public static void Push(object holder) => Holders.Add(holder);
 
         /// <summary>Drops one hold of this holder; a holder that holds nothing is ignored.</summary>
         public static void Pop(object holder) => Holders.Remove(holder);
-
-        public static void Clear() => Holders.Clear();
 
         // The game's keyboard actions; while a hold is on they read as released, so a key typed or
         // submitted in a window does not also walk, open the chat, the map or the inventory.

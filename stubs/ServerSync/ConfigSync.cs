@@ -20,12 +20,6 @@ namespace ServerSync
 
         public ConfigEntry<T> SourceConfig { get; }
         public override ConfigEntryBase BaseConfig => SourceConfig;
-
-        public T Value
-        {
-            get => SourceConfig.Value;
-            set => SourceConfig.Value = value;
-        }
     }
 
     public sealed class ConfigSync

@@ -12,9 +12,6 @@ namespace TMPro
         BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
     }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-    [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-
-    public class TMP_FontAsset : ScriptableObject { }
 
     public abstract class TMP_Text : MaskableGraphic
     {
@@ -24,22 +21,13 @@ namespace TMPro
         [SerializeField] private TextOverflowModes m_overflowMode;
         [SerializeField] private bool m_enableAutoSizing;
         [SerializeField] private bool m_richText = true;
-        [SerializeField] private bool m_wordWrapping = true;
-        [SerializeField] private FontStyles m_fontStyle;
-        [SerializeField] private TMP_FontAsset m_fontAsset;
         private Bounds m_textBounds;
 
         public virtual string text { get => m_text; set => m_text = value ?? string.Empty; }
         public float fontSize { get => m_fontSize; set => m_fontSize = value; }
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
         public TextAlignmentOptions alignment { get => m_alignment; set => m_alignment = value; }
         public TextOverflowModes overflowMode { get => m_overflowMode; set => m_overflowMode = value; }
         public bool enableAutoSizing { get => m_enableAutoSizing; set => m_enableAutoSizing = value; }
-        public bool richText { get => m_richText; set => m_richText = value; }
-        public bool enableWordWrapping { get => m_wordWrapping; set => m_wordWrapping = value; }
-        public FontStyles fontStyle { get => m_fontStyle; set => m_fontStyle = value; }
-        public TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
 
         private string Plain => TextMetrics.Plain(m_text, m_richText);
         public float preferredWidth => TextMetrics.Width(m_text, m_fontSize, m_richText);

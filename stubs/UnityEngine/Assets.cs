@@ -50,8 +50,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color) => Readable[y * width + x] = color;
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, Readable, Math.Min(colors.Length, m_pixels.Length));
         public Color32[] GetPixels32() => (Color32[])Readable.Clone();
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) m_pixels = null; }
 
         // Copies from RenderTexture.active (the pixels its camera last wrote).
@@ -111,22 +109,12 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
-        public void SetFloat(string name, float value) => m_floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => m_floats[id] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(Shader.PropertyToID(name), out var v) ? v : 0f;
     }
 
     public sealed class Font : Object
     {
         public Font() { }
         public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 16;
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -200,8 +188,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public Material material { get; set; }
     }
     public class SkinnedMeshRenderer : Renderer { public bool updateWhenOffscreen { get; set; } }
 
@@ -297,7 +283,6 @@ namespace UnityEngine.Rendering
     public struct AsyncGPUReadbackRequest
     {
         internal Color32[] m_data;
-        public bool done => true;
         public bool hasError => m_data == null;
         public int width { get; internal set; }
         public int height { get; internal set; }
@@ -327,9 +312,6 @@ namespace Unity.Collections
     {
         private readonly T[] m_array;
         internal NativeArray(T[] array) { m_array = array; }
-        public int Length => m_array.Length;
-        public T this[int i] { get => m_array[i]; set => m_array[i] = value; }
         public void CopyTo(T[] array) => Array.Copy(m_array, array, Math.Min(m_array.Length, array.Length));
-        public T[] ToArray() => (T[])m_array.Clone();
     }
 }

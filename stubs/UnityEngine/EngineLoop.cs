@@ -1,7 +1,7 @@
 // Stand-in for the Unity player loop (the engine is not available here). This is the host API:
 // the host program calls EngineLoop.RunFrame(deltaTime) once per frame; it advances Time, runs Start
-// (once) and Update on every active and enabled MonoBehaviour, steps coroutines, runs LateUpdate, the UI
-// layout pass and the end-of-frame coroutines, then processes pending Destroys and clears the one-frame input.
+// (once) and Update on every active and enabled MonoBehaviour, steps coroutines, runs LateUpdate and the UI
+// layout pass, then processes pending Destroys and clears the one-frame input.
 // EngineLoop.Roots() lists the root GameObjects (e.g. to print the UI tree).
 using System.Collections.Generic;
 using System.Linq;
@@ -32,19 +32,18 @@ namespace UnityEngine
             foreach (var mb in live)
                 if (mb.m_started && mb.isActiveAndEnabled) Messages.Send(mb, "Update");
 
-            StepCoroutines(false);
+            StepCoroutines();
             foreach (var mb in live)
                 if (mb.m_started && mb.isActiveAndEnabled) Messages.Send(mb, "LateUpdate");
             UI.LayoutRebuilder.RebuildAll();
-            StepCoroutines(true);
 
             Object.ProcessPendingDestroys();
             Input.EndFrame();
         }
 
-        private static void StepCoroutines(bool endOfFrame)
+        private static void StepCoroutines()
         {
-            foreach (var co in s_coroutines.ToArray()) co.Step(endOfFrame);
+            foreach (var co in s_coroutines.ToArray()) co.Step();
             s_coroutines.RemoveAll(c => c.Done);
         }
     }

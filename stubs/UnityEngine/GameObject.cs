@@ -53,7 +53,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy
@@ -83,25 +82,6 @@ namespace UnityEngine
             foreach (var c in m_components.ToArray())
                 if (c is Behaviour b && !b.m_destroyed) b.SyncState(active);
             foreach (var child in m_transform.m_children.ToArray()) child.gameObject.RefreshActivation();
-        }
-
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            if (name.Contains('/'))
-            {
-                string path = name.TrimStart('/');
-                int slash = path.IndexOf('/');
-                string first = slash < 0 ? path : path.Substring(0, slash);
-                foreach (var root in s_all.ToArray())
-                {
-                    if (root.m_transform.m_parent != null || root.name != first || !root.activeInHierarchy) continue;
-                    var t = slash < 0 ? root.m_transform : root.m_transform.Find(path.Substring(slash + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                return null;
-            }
-            return s_all.FirstOrDefault(g => !g.m_destroyed && g.name == name && g.activeInHierarchy);
         }
 
         // ---- components ----
@@ -155,10 +135,8 @@ namespace UnityEngine
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_transform.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_transform.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -181,15 +159,12 @@ namespace UnityEngine
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -274,7 +249,6 @@ namespace UnityEngine
         internal bool m_started;
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
 
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -286,21 +260,15 @@ namespace UnityEngine
             var co = new Coroutine(this, routine);
             m_coroutines.Add(co);
             EngineLoop.AddCoroutine(co);
-            co.Step(false);
+            co.Step();
             return co;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Stop(); m_coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in m_coroutines.ToArray())
-                if (co.Root == routine) StopCoroutine(co);
-        }
         public void StopAllCoroutines()
         {
             foreach (var co in m_coroutines.ToArray()) co.Stop();
             m_coroutines.Clear();
         }
-
     }
 
     // Finds and calls the engine messages (Awake, Start, Update...) that scripts declare, usually as private methods.
@@ -319,8 +287,6 @@ namespace UnityEngine
             }
             return s_cache[(type, message)] = m;
         }
-
-        internal static bool Has(Object c, string message) => Find(c.GetType(), message) != null;
 
         internal static void Send(Object c, string message)
         {

@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's core object model (the engine is not available here):
 // Object with names, the "destroyed == null" rule, Destroy (deferred to the end of the frame),
 // Instantiate (clones a whole hierarchy and its components' fields, remapping inner references),
-// and FindObjectOfType(s) over a registry of live objects.
+// and FindObjectsOfType over a registry of live objects.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +10,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
@@ -25,7 +24,6 @@ namespace UnityEngine
         private string m_name = string.Empty;
 
         public virtual string name { get => m_name; set => m_name = value ?? string.Empty; }
-        public int GetInstanceID() => m_id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         public static implicit operator bool(Object o) => !(o is null) && !o.m_destroyed;
@@ -73,9 +71,6 @@ namespace UnityEngine
             }
         }
 
-        // ---- find ----
-        public static T FindObjectOfType<T>() where T : Object => (T)FindAll(typeof(T), false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
             => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
 
@@ -99,10 +94,6 @@ namespace UnityEngine
             => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)CloneObject(original, parent, true, (position, rotation));
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false, null);
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays)
-            => CloneObject(original, parent, worldPositionStays, null);
 
         private static Object CloneObject(Object original, Transform parent, bool worldStays, (Vector3, Quaternion)? pose)
         {

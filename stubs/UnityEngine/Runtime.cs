@@ -63,7 +63,6 @@ namespace UnityEngine
 
         // ---- host side ----
         public static void SimulateKeyDown(KeyCode key) => s_pending.Add(key);
-        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
 
         internal static void BeginFrame()
         {
@@ -81,12 +80,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
 
@@ -97,7 +91,6 @@ namespace UnityEngine
             w.WriteLine(type == LogType.Log ? text : $"[{type}] {text}");
         }
     }
-
 
     public static class Application
     {

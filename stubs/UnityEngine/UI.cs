@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI, the uGUI components (the engine is not available here):
 // graphics, texts and images hold their data; Selectable/Button/Toggle/Slider/Scrollbar/InputField/ScrollRect
-// keep their state and raise their events when the host clicks, types or scrolls through EventSystems.
+// keep their state and raise their events when the host clicks or types through EventSystems.
 // Nothing is drawn; a small layout pass places the children of layout groups (see LayoutRebuilder).
 using System;
 using System.Collections.Generic;
@@ -38,13 +38,10 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public virtual Material material { get => m_Material; set => m_Material = value; }
         public RectTransform rectTransform => (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
     }
 
     public class Text : MaskableGraphic
@@ -83,47 +80,27 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
 
         public Sprite sprite;
         public Type type;
-        public FillMethod fillMethod = FillMethod.Radial360;
         public bool preserveAspect;
         public float pixelsPerUnitMultiplier = 1f;
-        [SerializeField] private float m_FillAmount = 1f;
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture;
-        public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour { public bool showMaskGraphic = true; }
-    [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour { }
 
     public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance = new Vector2(1f, -1f);
-        public bool useGraphicAlpha = true;
     }
     public class Outline : Shadow { }
 
     [RequireComponent(typeof(RectTransform))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public ScaleMode uiScaleMode;
-        public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode;
-        public float matchWidthOrHeight;
-        public float scaleFactor = 1f;
     }
 
     public class GraphicRaycaster : UIBehaviour
@@ -148,7 +125,6 @@ namespace UnityEngine.UI
         public bool reverseArrangement;
         internal abstract int MainAxis { get; }
     }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int MainAxis => 0; }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int MainAxis => 1; }
     public class LayoutElement : UIBehaviour
     {
@@ -173,7 +149,6 @@ namespace UnityEngine.UI
         internal static readonly HashSet<Behaviour> s_controllers = new HashSet<Behaviour>();
 
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { if (layoutRoot != null) Layout(layoutRoot); }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
 
         internal static void RebuildAll()
         {
@@ -325,7 +300,6 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -334,7 +308,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
@@ -349,7 +323,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public Navigation navigation { get => m_Navigation; set => m_Navigation = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
-        protected bool isPointerInside { get; private set; }
         protected bool hasSelection { get; private set; }
 
         protected virtual void Awake() { if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
@@ -366,23 +339,12 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void Select()
-        {
-            var es = EventSystem.current;
-            if (es == null || es.alreadySelecting) return;
-            es.SetSelectedGameObject(gameObject);
-        }
-
-
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
             if (IsInteractable() && m_Navigation.mode != Navigation.Mode.None && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
         }
-        public virtual void OnPointerUp(PointerEventData eventData) { }
-        public virtual void OnPointerEnter(PointerEventData eventData) => isPointerInside = true;
-        public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
         public virtual void OnSelect(BaseEventData eventData) => hasSelection = true;
         public virtual void OnDeselect(BaseEventData eventData) => hasSelection = false;
     }
@@ -405,41 +367,20 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class ToggleGroup : UIBehaviour
-    {
-        public bool allowSwitchOff;
-        internal readonly List<Toggle> m_Toggles = new List<Toggle>();
-        public bool AnyTogglesOn() => m_Toggles.Exists(t => t.isOn);
-        public void SetAllTogglesOff() { foreach (var t in m_Toggles.ToArray()) t.isOn = false; }
-        internal void NotifyToggleOn(Toggle toggle)
-        {
-            foreach (var t in m_Toggles.ToArray()) if (t != toggle) t.isOn = false;
-        }
-    }
-
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public class ToggleEvent : UnityEvent<bool> { }
-        public Graphic graphic;
         public ToggleEvent onValueChanged = new ToggleEvent();
         [SerializeField] private bool m_IsOn;
-        [SerializeField] private ToggleGroup m_Group;
-
-        public ToggleGroup group
+        public bool isOn
         {
-            get => m_Group;
-            set { m_Group?.m_Toggles.Remove(this); m_Group = value; if (value != null) value.m_Toggles.Add(this); }
-        }
-        public bool isOn { get => m_IsOn; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-
-        private void Set(bool value, bool notify)
-        {
-            if (m_IsOn == value) return;
-            if (!value && m_Group != null && !m_Group.allowSwitchOff && m_Group.m_Toggles.Contains(this) && !m_Group.m_Toggles.Exists(t => t != this && t.m_IsOn)) return;
-            m_IsOn = value;
-            if (value && m_Group != null) m_Group.NotifyToggleOn(this);
-            if (notify) onValueChanged.Invoke(value);
+            get => m_IsOn;
+            set
+            {
+                if (m_IsOn == value) return;
+                m_IsOn = value;
+                onValueChanged.Invoke(value);
+            }
         }
         private void InternalToggle() { if (IsActive() && IsInteractable()) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) InternalToggle(); }
@@ -448,70 +389,36 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
-        public RectTransform fillRect, handleRect;
-        public Direction direction;
         public SliderEvent onValueChanged = new SliderEvent();
         [SerializeField] private float m_MinValue, m_MaxValue = 1f, m_Value;
         [SerializeField] private bool m_WholeNumbers;
 
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); } }
-        public float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0f : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
-            set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
-        }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
+        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); } }
+        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); } }
+        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value); } }
+        public float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value); }
 
-        private void Set(float input, bool notify)
+        private void Set(float input)
         {
             float v = Mathf.Clamp(input, Math.Min(m_MinValue, m_MaxValue), Math.Max(m_MinValue, m_MaxValue));
             if (m_WholeNumbers) v = Mathf.Round(v);
             if (m_Value == v) return;
             m_Value = v;
-            if (notify) onValueChanged.Invoke(v);
+            onValueChanged.Invoke(v);
         }
     }
 
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        public class ScrollEvent : UnityEvent<float> { }
         public RectTransform handleRect;
         public Direction direction;
-        public ScrollEvent onValueChanged = new ScrollEvent();
-        [SerializeField] private float m_Value, m_Size = 0.2f;
-        [SerializeField] private int m_NumberOfSteps;
-
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get => m_NumberOfSteps; set => m_NumberOfSteps = value; }
-        public float value
-        {
-            get
-            {
-                float v = m_Value;
-                if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1);
-                return v;
-            }
-            set => Set(value, true);
-        }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-        private void Set(float input, bool notify)
-        {
-            float v = Mathf.Clamp01(input);
-            if (m_Value == v) return;
-            m_Value = v;
-            if (notify) onValueChanged.Invoke(value);
-        }
     }
 
     // Scroll positions are computed from the content's and viewport's rects, both in viewport space.
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IScrollHandler
+    public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -521,14 +428,12 @@ namespace UnityEngine.UI
         public bool horizontal = true, vertical = true, inertia = true;
         public MovementType movementType = MovementType.Elastic;
         public float scrollSensitivity = 1f;
-        public Scrollbar horizontalScrollbar, verticalScrollbar;
+        public Scrollbar verticalScrollbar;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         public Vector2 velocity { get; set; }
 
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         private RectTransform ViewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
-
-        public void StopMovement() => velocity = Vector2.zero;
 
         private float Normalized(int axis)
         {
@@ -553,29 +458,11 @@ namespace UnityEngine.UI
             onValueChanged.Invoke(normalizedPosition);
         }
 
-        public float horizontalNormalizedPosition { get => Normalized(0); set => SetNormalized(value, 0); }
         public float verticalNormalizedPosition { get => Normalized(1); set => SetNormalized(value, 1); }
         public Vector2 normalizedPosition
         {
             get => new Vector2(Normalized(0), Normalized(1));
             set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
-
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive() || content == null) return;
-            var delta = data.scrollDelta;
-            delta.y *= -1f;
-            if (!vertical) delta.y = 0f;
-            if (!horizontal) delta.x = 0f;
-            var p = content.anchoredPosition + delta * scrollSensitivity;
-            content.anchoredPosition = p;
-            if (movementType == MovementType.Clamped)
-            {
-                if (vertical) verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition);
-                if (horizontal) horizontalNormalizedPosition = Mathf.Clamp01(horizontalNormalizedPosition);
-            }
-            onValueChanged.Invoke(normalizedPosition);
         }
     }
 
@@ -584,15 +471,12 @@ namespace UnityEngine.UI
     public class InputField : Selectable, IPointerClickHandler, ISubmitHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class SubmitEvent : UnityEvent<string> { }
-        public class EndEditEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
 
         [SerializeField] private string m_Text = string.Empty;
         [SerializeField] private int m_CharacterLimit;
         public LineType lineType;
-        public ContentType contentType;
         public Text textComponent;
         public Graphic placeholder;
         public int caretPosition { get; set; }

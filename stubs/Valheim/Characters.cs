@@ -259,7 +259,6 @@ public class SEMan
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false)
     {

@@ -29,7 +29,6 @@ public class PlayerProfile
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters", m_filename + ".fch");
     public long GetPlayerID() => m_playerID;
     public string GetName() => m_playerName;
-    public void SetName(string name) => m_playerName = name;
 
     public bool Load()
     {
@@ -302,8 +301,6 @@ public class ZInput
         return Input.GetKeyDown(key);
     }
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
-
     public static bool IsGamepadActive()
     {
         Poll();
@@ -366,8 +363,6 @@ public class Localization
     }
 
     public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated);
 
     /// <summary>Replaces each $token with its translation; a token without one shows as [token].</summary>
     public string Localize(string text)

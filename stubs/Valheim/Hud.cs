@@ -85,9 +85,6 @@ public class GuiBar : MonoBehaviour
         return bar;
     }
 
-    public float GetValue() => m_value;
-    public float GetSmoothValue() => m_smoothValue;
-
     public void SetValue(float value)
     {
         m_value = Mathf.Clamp01(value);

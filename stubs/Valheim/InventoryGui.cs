@@ -40,8 +40,6 @@ public class InventoryGui : MonoBehaviour
         // The player's grid; its slot element carries the tooltip the game's slots show.
         m_playerGrid = ValheimUi.Make<InventoryGrid>("PlayerGrid", m_inventoryRoot.transform);
         GameObject tooltip = ValheimUi.Make("InventoryTooltip", prefabs, typeof(Image));
-        ValheimUi.Label("Topic", tooltip.transform, string.Empty);
-        ValheimUi.Label("Text", tooltip.transform, string.Empty);
         m_playerGrid.m_elementPrefab = ValheimUi.Make("InventoryElement", prefabs, typeof(Image), typeof(UITooltip));
         m_playerGrid.m_elementPrefab.GetComponent<UITooltip>().m_tooltipPrefab = tooltip;
 
@@ -237,39 +235,18 @@ public class SkillsDialog : MonoBehaviour
     }
 }
 
-/// <summary>Shows a topic and text in a copy of the tooltip prefab while the pointer is over the element.</summary>
-public class UITooltip : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
+/// <summary>Holds the topic and text of the game's hover tooltip; nothing hovers in the host, so it is never shown.</summary>
+public class UITooltip : MonoBehaviour
 {
     public GameObject m_tooltipPrefab;
     public string m_topic = string.Empty;
     public string m_text = string.Empty;
-    private GameObject m_tooltip;
 
     public void Set(string topic, string text)
     {
         m_topic = topic;
         m_text = text;
     }
-
-    public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData)
-    {
-        if (m_tooltipPrefab == null || m_tooltip != null) return;
-        m_tooltip = Instantiate(m_tooltipPrefab, transform);
-        m_tooltip.SetActive(true);
-        var topic = m_tooltip.transform.Find("Topic")?.GetComponent<TMP_Text>();
-        var text = m_tooltip.transform.Find("Text")?.GetComponent<TMP_Text>();
-        if (topic != null) topic.text = Localization.instance.Localize(m_topic);
-        if (text != null) text.text = Localization.instance.Localize(m_text);
-        GameLog.Line("Tooltip", (m_topic.Length > 0 ? m_topic + ": " : "") + m_text);
-    }
-
-    public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData)
-    {
-        if (m_tooltip != null) Destroy(m_tooltip);
-        m_tooltip = null;
-    }
-
-    private void OnDisable() => OnPointerExit(null);
 }
 
 /// <summary>A hint badge that shows its gamepad part only while the gamepad is in use.</summary>

@@ -22,7 +22,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
 
@@ -67,8 +66,6 @@ public class Inventory
         m_height = height;
     }
 
-    public string GetName() => m_name;
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     /// <summary>An item is named by its token ("$item_coins") or by its prefab's name ("Coins").</summary>
@@ -81,8 +78,6 @@ public class Inventory
         foreach (var item in m_inventory) if (Is(item, name)) count += item.m_stack;
         return count;
     }
-
-    public bool HaveItem(string name) => CountItems(name) > 0;
 
     /// <summary>How many of the item still fit: room on its stacks plus whole empty slots.</summary>
     public int FreeSpaceFor(GameObject prefab)
@@ -216,7 +211,6 @@ public class ObjectDB : MonoBehaviour
     }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(go => go != null && go.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(go => go != null && go.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(se => se != null && se.NameHash() == nameHash);
 }
 

@@ -58,8 +58,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke() ?? new List<string>();
-
         /// <summary>Why the command may not run here, or null when it may.</summary>
         public string Refusal()
         {
@@ -158,8 +156,6 @@ public class Terminal : MonoBehaviour
         if (m_output != null) m_output.text = string.Join("\n", m_chatBuffer);
         GameLog.Line(GetType().Name, text);
     }
-
-    public List<string> GetBuffer() => m_chatBuffer;
 }
 
 public class Chat : Terminal
@@ -183,7 +179,6 @@ public class Chat : Terminal
     }
 
     public bool HasFocus() => m_input != null && m_input.isFocused;
-    public bool IsChatDialogWindowVisible() => m_chatWindow.gameObject.activeSelf;
 
     private void Update()
     {

@@ -52,15 +52,4 @@ public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public Light m_dirLight;
-
-    private void Awake()
-    {
-        instance = this;
-        if (m_dirLight == null) m_dirLight = gameObject.AddComponent<Light>();
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 }

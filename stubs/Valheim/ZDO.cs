@@ -23,8 +23,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -45,10 +43,8 @@ public class ZDO
         m_position = position;
     }
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
-    public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
 
     public void Set(int hash, int value) => m_ints[hash] = value;
@@ -57,17 +53,11 @@ public class ZDO
     public void Set(int hash, float value) => m_floats[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value ?? string.Empty;
     public void Set(int hash, Vector3 value) => m_vecs[hash] = value;
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public bool GetInt(int hash, out int value) => m_ints.TryGetValue(hash, out value);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
-    public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
 }
 
@@ -84,8 +74,6 @@ public class ZDOMan
         m_sessionID = sessionID;
         instance = this;
     }
-
-    public long GetSessionID() => m_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position)
     {
@@ -141,7 +129,6 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
-    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 }
 
 /// <summary>The hashes of the values a character's ZDO carries.</summary>

@@ -59,7 +59,6 @@ public class ZRpc
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
@@ -71,7 +70,6 @@ public class ZRpc
             var t = (T)ReadArg(pkg, typeof(T));
             f(rpc, t, (U)ReadArg(pkg, typeof(U)));
         };
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -266,7 +264,6 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => s_uid;
     public bool IsServer() => s_isServer;
-    public bool IsDedicated() => s_isDedicated;
     public static World GetWorldIfIsHost() => s_isServer ? s_world : null;
 
     /// <summary>Loads the chosen world's data (its .fwl) and sets up world generation.</summary>
@@ -407,9 +404,7 @@ public class ZNet : MonoBehaviour
 
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => s_isServer ? null : m_peers.Find(p => p.m_server);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.IsReady() && p.m_playerName == name);
 
     // ---- players and reference position ----
 
@@ -433,7 +428,6 @@ public class ZNet : MonoBehaviour
     }
 
     public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetReferencePosition(Vector3 position) => m_referencePosition = position;
     public bool IsReferencePositionPublic() => m_publicReferencePosition;
     public void SetPublicReferencePosition(bool pub) => m_publicReferencePosition = pub;
 

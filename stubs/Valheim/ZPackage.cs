@@ -23,15 +23,6 @@ public class ZPackage
         m_stream.Position = 0;
     }
 
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64 ?? string.Empty)) { }
-
-    public void Clear()
-    {
-        m_writer.Flush();
-        m_stream.SetLength(0);
-        m_stream.Position = 0;
-    }
-
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public void Write(byte[] array)
     {
@@ -82,15 +73,12 @@ public class ZPackage
         new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
-
     public byte[] GetArray()
     {
         m_writer.Flush();
         return m_stream.ToArray();
     }
 
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int GetPos() => (int)m_stream.Position;
     public int Size()
     {
