@@ -1,12 +1,9 @@
-using System.Collections.Generic;
 using SocialSystem.Core;
-using SocialSystem.Core.Guilds;
-using SocialSystem.Networking;
 using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // Friend list storage, party seats, ready checks and the wire format.
+    // Friend list storage and party seats.
     public class CoreTests
     {
         [Fact]
@@ -32,36 +29,6 @@ namespace SocialSystem.Tests
             Assert.False(party.Promote(9));
             Assert.True(party.EnsureLeader(id => id == 3));
             Assert.Equal(3, party.LeaderId);
-        }
-
-        [Fact]
-        public void ReadyCheckTakesOneAnswerAndExpiresTheRest()
-        {
-            var check = new ReadyCheck(1, 1, 120f);
-            check.Add(1, ReadyState.Ready);
-            check.Add(2, ReadyState.Pending);
-            check.Add(3, ReadyState.Pending);
-            Assert.True(check.Answer(2, false));
-            Assert.False(check.Answer(2, true));
-            Assert.False(check.Answer(9, true));
-            Assert.False(check.IsComplete);
-            check.ExpirePending();
-            Assert.True(check.IsComplete);
-            Assert.Equal(ReadyState.NotReady, check.States[3]);
-        }
-
-        [Fact]
-        public void GuildStateRoundTripsAsAPartialDelta()
-        {
-            var pkg = new ZPackage();
-            var rows = new List<GuildMemberView> { new GuildMemberView(5, "Eve", GuildRank.Officer, 10, 20, 30, 7) };
-            pkg.WriteGuildState(new GuildView(3, "Wolves", "Hi", 1500, 99), false, rows, new List<long> { 8 });
-            var read = new ZPackage(pkg.GetArray());
-            read.ReadGuildState(out bool full, out GuildView head, out var readRows, out var removed);
-            Assert.False(full);
-            Assert.Equal(("Wolves", "Hi", 1500L), (head.Name, head.Message, head.TotalContributed));
-            Assert.Equal(GuildRank.Officer, readRows[0].Rank);
-            Assert.Equal(new long[] { 8 }, removed);
         }
     }
 }

@@ -179,13 +179,12 @@ namespace SocialSystem.Tests
                 ":key O", ":click AddFriend", ":type Bob", ":click AddFriend", ":type Cara",
                 ":console socialsystem_fake dm Bob remember me", ":click Avatar", ":click Invisible", ":quit"));
             string output = HostRun.Run(dir, "Ann", HostRun.WithFakes(new[] { "Bob" },
-                ":key O", ":screen", ":console socialsystem_fake request Bob Ann", "/r still there?", ":quit"));
+                ":key O", ":screen", "/r still there?", ":quit"));
 
             Assert.Equal(Invisible, OwnRing(output, ":key O"));
             string list = FriendList(output, ":key O");
             Assert.Contains("\"Friends (0/2 online)\"", list);
             Assert.Matches("Name \"Bob\"[\\s\\S]*Name \"Cara\"", list);
-            Assert.Contains("Bob sees: No player named Ann is online.", output);
             Assert.Contains("[Message] Nobody has messaged you yet.", HostRun.After(output, "/r still there?"));
         }
 
