@@ -10,14 +10,14 @@ namespace SocialSystem.Tests
         private const long Day = 86400;
         private static readonly GuildSettings Settings = new GuildSettings(7, 7, 2, true, 1000, ElectionSettings.Default);
 
-        private static GuildBook BookWith(out Guild guild, int members, long joinedAt = 0)
+        private static GuildBook BookWith(out Guild guild, int members)
         {
             var book = new GuildBook();
-            Assert.Equal(GuildResult.Ok, book.Create(1, "Jarl", "acc1", " Wolves ", joinedAt, out guild));
+            Assert.Equal(GuildResult.Ok, book.Create(1, "Jarl", "acc1", " Wolves ", 0, out guild));
             for (long id = 2; id <= members; id++)
             {
-                Assert.Equal(GuildResult.Ok, book.Invite(1, id, "", Settings, joinedAt));
-                Assert.Equal(GuildResult.Ok, book.Accept(id, "P" + id, "acc" + id, guild.Id, Settings, joinedAt));
+                Assert.Equal(GuildResult.Ok, book.Invite(1, id, "", Settings, 0));
+                Assert.Equal(GuildResult.Ok, book.Accept(id, "P" + id, "acc" + id, guild.Id, Settings, 0));
             }
             return book;
         }
@@ -35,7 +35,7 @@ namespace SocialSystem.Tests
         [Fact]
         public void RanksFollowTheActorsPower()
         {
-            var book = BookWith(out Guild guild, 4);
+            var book = BookWith(out _, 4);
             Assert.Equal(GuildResult.Ok, book.SetRank(1, 2, GuildRank.Officer, Settings, 0));
             // An officer may not make officers or touch the Jarl; nobody is made Jarl by a rank change.
             Assert.Equal(GuildResult.NotAllowed, book.SetRank(2, 3, GuildRank.Officer, Settings, 0));
@@ -62,7 +62,7 @@ namespace SocialSystem.Tests
         [Fact]
         public void ContributionsNeedTheMembersAccountAndLevelsOn()
         {
-            var book = BookWith(out Guild guild, 2);
+            var book = BookWith(out _, 2);
             Assert.Equal(GuildResult.AccountMismatch, book.Contribute(2, "accX", 10, Settings, 0));
             var off = new GuildSettings(7, 7, 2, false, 0, ElectionSettings.Default);
             Assert.Equal(GuildResult.ContributionsOff, book.Contribute(2, "acc2", 10, off, Day));
