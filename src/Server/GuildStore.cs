@@ -86,6 +86,14 @@ namespace SocialSystem.Server
             {
                 if (!TryRead(path, out GuildBook book, out long storedUid))
                 {
+                    // A torn `.tmp` with neither the file nor a backup is a first save that never
+                    // finished: nothing was kept yet, so the book starts empty.
+                    if (path == FilePath + ".tmp" && !File.Exists(FilePath + ".1"))
+                    {
+                        Loaded = true;
+                        return true;
+                    }
+
                     // After the first choice fails, only the first backup is read. Older backups
                     // are never loaded here.
                     path = FirstExisting(FilePath + ".1");

@@ -128,15 +128,15 @@ namespace SocialSystem.UI
             UiWindowStack.BringToTop(this);
         }
 
-        // Escape, from the stack's own resolution. A back gesture from the
-        // controller goes to the gamepad layer instead.
+        // Escape, from the stack's own resolution, spends one step as Back does. A back
+        // gesture from the controller goes to the gamepad layer instead.
         private void BackFromStack(bool fromController)
         {
             if (fromController)
             {
                 WindowGamepad.HandleBack();
             }
-            else if (IsOpen && !TryCloseOverlay())
+            else if (IsOpen && !TryCloseOverlay() && !TryGoBack())
             {
                 Close();
             }
@@ -333,8 +333,8 @@ namespace SocialSystem.UI
         protected virtual bool HasExtraDialog => false;
 
         /// <summary>
-        /// This only decides whether the B hint shows. Back and Escape still close the window when
-        /// it is false.
+        /// This only decides whether the B hint shows. Back and Escape do not read it; they step
+        /// through the same chain either way.
         /// </summary>
         protected virtual bool BackClosesWindow => true;
 

@@ -186,5 +186,16 @@ namespace SocialSystem.Tests
 
             Assert.Contains("[Warning:SocialSystem] Could not save the guild file " + GuildFilePath(dir), Reply(output, ":save"));
         }
+
+        [Fact]
+        public void AFirstSaveCutShortLeavesGuildsOn()
+        {
+            string dir = HostRun.NewDir();
+            Directory.CreateDirectory(Path.GetDirectoryName(GuildFilePath(dir)));
+            File.WriteAllText(GuildFilePath(dir) + ".tmp", "SSGUI");
+            HostRun.Run(dir, "Ann", ":key J", ":click Action", ":type Wolves", ":save", ":quit");
+
+            Assert.Contains("1: Wolves, level 1, 1 member(s), Jarl Ann", HostRun.Run(dir, "Ann", ":console socialsystem_guild list", ":quit"));
+        }
     }
 }
