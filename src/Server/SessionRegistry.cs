@@ -7,8 +7,9 @@ namespace SocialSystem.Server;
 internal sealed class SessionRegistry
 {
     /// <summary>
-    /// Both maps must stay in step, which is why Add, Remove and Clear always touch both. All is a
-    /// live view, so sessions must not be added or removed while it is being enumerated.
+    /// Both maps must stay in step, which is why Add, Remove and Clear touch both; Remove leaves a
+    /// player entry that is not its session's. All is a live view, so sessions must not be added
+    /// or removed while it is being enumerated.
     /// </summary>
     private readonly Dictionary<long, ServerSession> _bySessionId = new();
     private readonly Dictionary<long, ServerSession> _byPlayerId = new();
@@ -33,7 +34,9 @@ internal sealed class SessionRegistry
     public void Remove(ServerSession session)
     {
         _bySessionId.Remove(session.SessionId);
-        _byPlayerId.Remove(session.PlayerId);
+        // Only this session's own entry: a newer session of the same player stays findable.
+        if (_byPlayerId.TryGetValue(session.PlayerId, out var current) && current == session)
+            _byPlayerId.Remove(session.PlayerId);
     }
 
     /// <summary>Whether a connected session's character has this name, ignoring case.</summary>

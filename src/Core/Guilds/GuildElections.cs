@@ -207,7 +207,9 @@ namespace SocialSystem.Core.Guilds
                 // Zero votes are skipped, so with no votes at all the result is null.
                 if (votes == 0 || votes < bestVotes) continue;
                 GuildMember candidate = guild.Find(candidateId);
-                // The first candidate with votes always wins outright on votes > 0. WinsTie
+                // A candidate who is no longer in the guild cannot win, as Outcome leaves them out.
+                if (candidate == null) continue;
+                // The first member candidate with votes always wins outright on votes > 0. WinsTie
                 // therefore never sees a null leader.
                 if (votes > bestVotes || WinsTie(candidate, leader, jarl))
                 {
