@@ -218,22 +218,21 @@ namespace SocialSystem.Server
 
             if (_members.TryGetValue(session.PlayerId, out var membership))
             {
-                var lostGuild = _guildOf[session.PlayerId];
+                var memberGuild = _guildOf[session.PlayerId];
                 if (membership.PlatformId == session.PlatformId)
                 {
                     // Taken before Touch, so Commit sees the new last-seen time, name and level as
                     // a change.
-                    Snapshot before = Snapshot.Of(lostGuild);
-                    int progress;
-                    session.ReadProgression(out progress, out _);
-                    Book.Touch(session.PlayerId, session.Character.Name, progress, Now);
-                    Commit(before, lostGuild.Id, "socialsystem_msg_guild_left_self", "socialsystem_msg_guild_left");
+                    Snapshot before = Snapshot.Of(memberGuild);
+                    session.ReadProgression(out int level, out _);
+                    Book.Touch(session.PlayerId, session.Character.Name, level, Now);
+                    Commit(before, memberGuild.Id, "socialsystem_msg_guild_left_self", "socialsystem_msg_guild_left");
                 }
                 else
                 {
                     // No Touch for another account: the member's record is left as the rightful
                     // account last saw it.
-                    Plugin.Log.LogWarning($"Guild member {session.Character.Name} ({session.PlayerId}) of '{lostGuild.Name}' logged in "
+                    Plugin.Log.LogWarning($"Guild member {session.Character.Name} ({session.PlayerId}) of '{memberGuild.Name}' logged in "
                         + "with another account; treated as a non-member of the guild.");
                 }
             }
@@ -258,9 +257,8 @@ namespace SocialSystem.Server
             // Taken before Touch, so Commit sees the departure's last-seen time and level as a
             // change.
             Snapshot before = Snapshot.Of(guild);
-            int progress;
-            session.ReadProgression(out progress, out _);
-            Book.Touch(session.PlayerId, session.Character.Name, progress, Now);
+            session.ReadProgression(out int level, out _);
+            Book.Touch(session.PlayerId, session.Character.Name, level, Now);
             Commit(before, guild.Id, "socialsystem_msg_guild_left_self", "socialsystem_msg_guild_left");
         }
 
@@ -274,9 +272,8 @@ namespace SocialSystem.Server
             {
                 if (GuildOf(session) == null)
                     continue;
-                int progress;
-                session.ReadProgression(out progress, out _);
-                Book.Touch(session.PlayerId, session.Character.Name, progress, now);
+                session.ReadProgression(out int level, out _);
+                Book.Touch(session.PlayerId, session.Character.Name, level, now);
             }
             // The book is only marked for saving here; no push is made to the members.
             Store.MarkDirty(Time.time);
@@ -465,7 +462,7 @@ namespace SocialSystem.Server
                     int rank = pkg.ReadInt();
                     // Only 0, 1 and 2 pass the check, so this request can never make anyone Jarl.
                     // Leadership moves only through Transfer.
-                    if (rank >= 0 && rank < 3) // Newcomer | Member | Officer, Jarl excepted
+                    if (rank >= 0 && rank < (int)GuildRank.Jarl) // Newcomer | Member | Officer, Jarl excepted
                         ChangeOwnGuild(session, guild => Book.SetRank(session.PlayerId, targetId, (SocialSystem.Core.Guilds.GuildRank)rank, SocialConfig.GuildSettings, Now));
                     break;
                 }
@@ -630,7 +627,7 @@ namespace SocialSystem.Server
         private void Contribute(ServerSession session, GuildPayment payment)
         {
             // A spam of tiny pouches could turn into full writes of the book.
-            if (Time.time - session.LastContributionAt < 5f)
+            if (Time.time - session.LastContributionAt < GuildContributions.CooldownSeconds)
             {
                 Answer(session, payment, false);
                 _messenger.Notice(session, "socialsystem_msg_guild_contribution_too_fast");
@@ -746,10 +743,10 @@ namespace SocialSystem.Server
                     var guild = args.Length < 2 ? null : FindGuild(args[0]);
                     if (guild == null)
                         return "Usage: setlevel <id|guild name> <level>";
-                    // Levels outside 1 to 100000, or text that is not a whole number, are refused
+                    // Levels outside 1 to MaxLevel, or text that is not a whole number, are refused
                     // before anything changes.
-                    if (!int.TryParse(args[1], out int level) || level < 1 || level > 100000)
-                        return $"The level is a whole number from 1 to {100000}.";
+                    if (!int.TryParse(args[1], out int level) || level < 1 || level > GuildLevels.MaxLevel)
+                        return $"The level is a whole number from 1 to {GuildLevels.MaxLevel}.";
                     var before = Snapshot.Of(guild);
                     Book.AdminSetLevel(guild.Id, level);
                     Commit(before, guild.Id, "socialsystem_msg_guild_left_self", "socialsystem_msg_guild_left");
@@ -877,15 +874,15 @@ namespace SocialSystem.Server
                     break;
                 case GuildResult.InvalidName:
                     _messenger.Notice(session, "socialsystem_msg_guild_name_invalid",
-                        3.ToString(),
-                        24.ToString());
+                        GuildRules.NameMin.ToString(),
+                        GuildRules.NameMax.ToString());
                     break;
                 case GuildResult.NameTaken:
                     _messenger.Notice(session, "socialsystem_msg_guild_name_taken", subject);
                     break;
                 case GuildResult.ContributionInvalid:
                     _messenger.Notice(session, "socialsystem_msg_guild_contribution_invalid",
-                        1.ToString(), 31968.ToString());
+                        GuildContributions.Min.ToString(), GuildContributions.Max.ToString());
                     break;
                 case GuildResult.DailyLimit:
                     _messenger.Notice(session, "socialsystem_msg_guild_daily_limit", subject);
@@ -920,7 +917,7 @@ namespace SocialSystem.Server
                     break;
                 case GuildResult.TooManyInvites:
                     _messenger.Notice(session, "socialsystem_msg_guild_too_many_invites",
-                        20.ToString());
+                        GuildRules.MaxOpenInvites.ToString());
                     break;
                 case GuildResult.ElectionRunning:
                     _messenger.Notice(session, "socialsystem_msg_guild_election_running");
@@ -942,7 +939,7 @@ namespace SocialSystem.Server
                     break;
                 case GuildResult.TooFewVoters:
                     _messenger.Notice(session, "socialsystem_msg_guild_election_too_few_voters",
-                        2.ToString());
+                        GuildElections.MinPetitions.ToString());
                     break;
                 case GuildResult.ElectionsOff:
                     _messenger.Notice(session, "socialsystem_msg_guild_elections_off");
@@ -1007,7 +1004,7 @@ namespace SocialSystem.Server
         private void SendDirectory(ServerSession session)
         {
             _messenger.Send(session, ServerOp.GuildDirectory, pkg => PackageCodec.WriteGuildDirectory(pkg,
-                Enabled, Enabled ? Book.Guilds : (IReadOnlyList<SocialSystem.Core.Guilds.Guild>)System.Array.Empty<SocialSystem.Core.Guilds.Guild>()));
+                Enabled, Enabled ? Book.Guilds : System.Array.Empty<SocialSystem.Core.Guilds.Guild>()));
         }
 
         private void SendInvites(ServerSession session)
@@ -1043,7 +1040,7 @@ namespace SocialSystem.Server
         {
             bool shown = SocialSystem.Core.Guilds.GuildRules.ShowsLastSeen(viewer, member.Rank);
             return new SocialSystem.Core.Guilds.GuildMemberView(member.PlayerId, member.Name, member.Rank, member.JoinedAt,
-                shown ? member.LastSeen : 0L, shown ? member.Contributed : 0L, shown ? member.Level : -1);
+                shown ? member.LastSeen : 0L, shown ? member.Contributed : 0L, shown ? member.Level : PresenceInfo.UnknownLevel);
         }
 
         private bool TryGetVerifiedSession(GuildMember member, out ServerSession session)

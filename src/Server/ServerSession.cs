@@ -129,9 +129,9 @@ internal sealed class ServerSession
         var character = GetCharacterZdo();
         // On a failed read the previous values stay; both remain -1 until the first successful
         // read.
-        if (ProgressionZdo.TryRead(character, out var read, out var readPrestige))
+        if (ProgressionZdo.TryRead(character, out var readLevel, out var readPrestige))
         {
-            _lastLevel = read;
+            _lastLevel = readLevel;
             _lastPrestige = readPrestige;
         }
         level = _lastLevel;

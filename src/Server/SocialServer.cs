@@ -190,9 +190,9 @@ namespace SocialSystem.Server
 
                 case ClientOp.PartyRespond:
                 {
-                    var partyId = pkg.ReadLong();
+                    var inviterId = pkg.ReadLong();
                     var accept = pkg.ReadBool();
-                    _parties.OnRespond(session, partyId, accept);
+                    _parties.OnRespond(session, inviterId, accept);
                     break;
                 }
 

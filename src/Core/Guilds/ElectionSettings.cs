@@ -42,16 +42,16 @@ public readonly struct ElectionSettings
     public int VoterDays { get; }
 
     /// <summary>
-    /// The long literal keeps the product out of int range. For example, 2 days gives 172800
-    /// seconds.
+    /// SecondsPerDay is long, so the product is computed in long and cannot overflow. For example,
+    /// 2 days gives 172800 seconds.
     /// </summary>
-    public long CandidacySeconds => CandidacyDays * 86400L;
+    public long CandidacySeconds => CandidacyDays * GuildSettings.SecondsPerDay;
 
-    public long VotingSeconds => VotingDays * 86400L;
+    public long VotingSeconds => VotingDays * GuildSettings.SecondsPerDay;
 
-    public long RestStaySeconds => RestStayDays * 86400L;
+    public long RestStaySeconds => RestStayDays * GuildSettings.SecondsPerDay;
 
-    public long RestChangeSeconds => RestChangeDays * 86400L;
+    public long RestChangeSeconds => RestChangeDays * GuildSettings.SecondsPerDay;
 
-    public long VoterSeconds => VoterDays * 86400L;
+    public long VoterSeconds => VoterDays * GuildSettings.SecondsPerDay;
 }

@@ -89,8 +89,8 @@ public sealed class GuildBook
         // A repeated invite to the same player replaces the old one, so it refreshes the expiry
         // and is not counted twice.
         _invites.RemoveAll(invite => invite.GuildId == guild.Id && invite.PlayerId == targetId);
-        // Caps a guild at 20 open invites. Expired ones still count until Tick removes them.
-        if (_invites.Count(invite => invite.GuildId == guild.Id) >= 20)
+        // Caps a guild at MaxOpenInvites open invites. Expired ones still count until Tick removes them.
+        if (_invites.Count(invite => invite.GuildId == guild.Id) >= GuildRules.MaxOpenInvites)
         {
             return GuildResult.TooManyInvites;
         }
@@ -174,7 +174,7 @@ public sealed class GuildBook
         // = 172800 is day 2. The count is taken before Drop, which cannot fail.
         if (target.Rank >= GuildRank.Member && settings.KicksPerDay > 0)
         {
-            long today = now / 86400;
+            long today = now / GuildSettings.SecondsPerDay;
             if (guild.KickDay != today)
             {
                 guild.KickDay = today;
@@ -289,7 +289,7 @@ public sealed class GuildBook
             return GuildResult.ContributionInvalid;
         }
 
-        long today = now / 86400;
+        long today = now / GuildSettings.SecondsPerDay;
         DailyContribution daily;
         // The cap applies per platform id, and an entry from an earlier day counts as 0.
         // DailyContributionCap 0 means no cap. For example, with a cap of 1000 and 700 already
@@ -353,7 +353,7 @@ public sealed class GuildBook
                 dirty = true;
             }
         }
-        long today = now / 86400;
+        long today = now / GuildSettings.SecondsPerDay;
         if (_dailyContributions.Count > 0)
         {
             // The keys are copied with ToList so the dictionary is not changed while it is being
@@ -574,8 +574,8 @@ public sealed class GuildBook
         {
             return false;
         }
-        // The level is clamped to 1..100000 before it is turned into a total.
-        guild.TotalContributed = GuildLevels.TotalFor(Math.Min(Math.Max(1, level), 100000));
+        // The level is clamped to 1..MaxLevel before it is turned into a total.
+        guild.TotalContributed = GuildLevels.TotalFor(Math.Min(Math.Max(1, level), GuildLevels.MaxLevel));
         return true;
     }
 

@@ -302,13 +302,13 @@ namespace SocialSystem.Core.Guilds
         /// <summary>What one member of the guild sees of it - adds their own part to the shared election.</summary>
         public static GuildElectionView ViewFor(GuildElectionView shared, Guild guild, GuildMember viewer, GuildSettings settings, long now)
         {
-            ElectionSettings econ = settings.Election;
+            ElectionSettings electionSettings = settings.Election;
             GuildElection election = guild.Election;
             if (election == null)
             {
                 // Only outside an election does the viewer get their petition, criteria and dates.
-                return shared.WithViewer(guild.Petitions.Contains(viewer.PlatformId), Criteria(guild, viewer, econ, now),
-                    MemberFrom(viewer, settings), LongEnoughFrom(viewer, econ), false, 0L);
+                return shared.WithViewer(guild.Petitions.Contains(viewer.PlatformId), Criteria(guild, viewer, electionSettings, now),
+                    MemberFrom(viewer, settings), LongEnoughFrom(viewer, electionSettings), false, 0L);
             }
             // An account that has not voted leaves vote at 0.
             election.Votes.TryGetValue(viewer.PlatformId, out long vote);

@@ -118,17 +118,17 @@ namespace SocialSystem.Core.Guilds
         public static int CrownHolder(IEnumerable<GuildDirectoryGuild> guilds)
         {
             var holder = 0;
-            var deeds = 0L;
+            var bestTotal = 0L;
             foreach (GuildDirectoryGuild guild in guilds)
             {
                 // Strictly more is needed to take the crown from 0, so a guild with nothing
                 // contributed never holds it. The holder != 0 guard keeps zero ties from naming
                 // one. Ties on a positive total go to the lower id, in any enumeration order.
-                if (guild.TotalContributed > deeds || guild.TotalContributed == deeds && holder != 0
+                if (guild.TotalContributed > bestTotal || guild.TotalContributed == bestTotal && holder != 0
                     && guild.Id < holder)
                 {
                     holder = guild.Id;
-                    deeds = guild.TotalContributed;
+                    bestTotal = guild.TotalContributed;
                 }
             }
             return holder;

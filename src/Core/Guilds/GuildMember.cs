@@ -50,7 +50,7 @@ namespace SocialSystem.Core.Guilds
         /// <summary>
         /// The character's level as of <see cref="LastSeen"/>; -1 while unknown.
         /// </summary>
-        public int Level { get; set; } = -1;
+        public int Level { get; set; } = PresenceInfo.UnknownLevel;
     }
 
     /// <summary>Which actions a given rank is permitted, and on whom.</summary>
