@@ -35,10 +35,9 @@ namespace SocialSystem.Client
 
             M2Core.Content.ObjectDbContent.AddStatusEffect(_effect);
 
-            var client = SocialClient.Instance;
             // Both events only call Apply, which sets the effect to match the wanted bonus, so
             // running it again changes nothing further.
-            client.Changed += Apply;
+            SocialClient.Instance.Changed += Apply;
             SocialConfig.CrownBonusChanged += Apply;
         }
 

@@ -202,11 +202,11 @@ namespace SocialSystem.Client
                 Notifications.Show("socialsystem_msg_guild_not_in_guild");
                 return;
             }
-            // The 1 to 31968 range is checked before any coins are taken, and the message shows
+            // The Min to Max range is checked before any coins are taken, and the message shows
             // the same bounds.
-            if (amount < 1 || amount > 31968)
+            if (amount < GuildContributions.Min || amount > GuildContributions.Max)
             {
-                Notifications.Show("socialsystem_msg_guild_contribution_invalid", 1, 31968);
+                Notifications.Show("socialsystem_msg_guild_contribution_invalid", GuildContributions.Min, GuildContributions.Max);
                 return;
             }
             // TryPay takes the coins under a payment id. OnPaymentResult settles it when the
@@ -318,9 +318,9 @@ namespace SocialSystem.Client
 
         private void OnState(ZPackage pkg)
         {
-            // When know is false, the package is a partial update for the current guild. Members
+            // When full is false, the package is a partial update for the current guild. Members
             // not listed as departed and not resent are carried over.
-            PackageCodec.ReadGuildState(pkg, out var know, out var guild, out var members, out var departed);
+            PackageCodec.ReadGuildState(pkg, out var full, out var guild, out var members, out var departed);
 
             var incoming = new GuildView(guild.Id, guild.Name, guild.Message, guild.TotalContributed,
                 guild.CreatedAt);
@@ -328,7 +328,7 @@ namespace SocialSystem.Client
             {
                 // Example: held members are A, B and C, and a partial update brings B' and marks C
                 // as departed. The result is A and B'.
-                if (!know && guild.Id == Guild.Id)
+                if (!full && guild.Id == Guild.Id)
                 {
                     foreach (var member in Guild.Members)
                         if (!departed.Contains(member.PlayerId)
@@ -344,7 +344,7 @@ namespace SocialSystem.Client
             var levelAfter = GuildLevels.LevelFor(incoming.TotalContributed);
             // A level-up is only announced on a partial update of the same guild after login.
             // Joining, switching guilds or the login state never announce one.
-            var levelUp = _stateReceived && !know && !guild.IsNone && guild.Id == Guild.Id
+            var levelUp = _stateReceived && !full && !guild.IsNone && guild.Id == Guild.Id
                           && levelAfter > levelBefore;
 
             Guild = incoming;

@@ -73,8 +73,8 @@ namespace SocialSystem.Client
         private float _progressionTimer;
         private const float ProgressionCheckSeconds = 1f;
         // The progression values last shown, so the UI refreshes only when one of them changes.
-        private int _shownLevel = -1;
-        private int _shownPrestige = -1;
+        private int _shownLevel = PresenceInfo.UnknownLevel;
+        private int _shownPrestige = PresenceInfo.UnknownLevel;
         private float _readyCheckVisibleUntil;
 
         public IEnumerable<CharacterRef> Contacts
@@ -144,13 +144,13 @@ namespace SocialSystem.Client
 
         // -1 while the per-player numbers are not known on this machine.
         public static int LocalLevel =>
-            ProgressionZdo.TryRead(LocalPlayerZdo, out int level, out int _) ? level : -1;
+            ProgressionZdo.TryRead(LocalPlayerZdo, out int level, out int _) ? level : PresenceInfo.UnknownLevel;
 
         /// <summary>
         /// This is -1 while unknown, like LocalLevel.
         /// </summary>
         public static int LocalPrestige =>
-            ProgressionZdo.TryRead(LocalPlayerZdo, out int _, out int prestige) ? prestige : -1;
+            ProgressionZdo.TryRead(LocalPlayerZdo, out int _, out int prestige) ? prestige : PresenceInfo.UnknownLevel;
 
         public static Appearance LocalAppearance =>
             Appearance.TryRead(LocalPlayerZdo, out Appearance appearance) ? appearance : Appearance.None;
@@ -460,7 +460,7 @@ namespace SocialSystem.Client
 
         // A direct message reaches friends and also party members and guild members the player can
         // see. Anyone else is rejected locally.
-        public void SendDirectMessage(long friendId, string text)
+        public void SendDirectMessage(long recipientId, string text)
         {
             // Text is trimmed and then cut to 200 characters, e.g. 250 characters send the first
             // 200. Empty or whitespace-only text sends nothing.
@@ -471,13 +471,13 @@ namespace SocialSystem.Client
             }
 
             // Unlike CanMessage, this check does not require the recipient to be online.
-            if (!TryGetContact(friendId, out _))
+            if (!TryGetContact(recipientId, out _))
             {
                 Notifications.Show("socialsystem_msg_dm_friends_only");
                 return;
             }
 
-            Send(ClientOp.DirectMessage, pkg => { pkg.Write(friendId); pkg.Write(trimmed); });
+            Send(ClientOp.DirectMessage, pkg => { pkg.Write(recipientId); pkg.Write(trimmed); });
         }
 
         public void SendPartyChat(string text)
@@ -735,11 +735,11 @@ namespace SocialSystem.Client
             {
                 CharacterRef member = PackageCodec.ReadCharacter(pkg);
                 long sessionId = pkg.ReadLong();
-                bool afk = pkg.ReadBool();
+                bool isOnline = pkg.ReadBool();
                 // The remaining seconds are anchored to this client's own clock.
-                float awaySeconds = pkg.ReadSingle();
+                float reservedSeconds = pkg.ReadSingle();
                 members.Add(new PartyMemberInfo(
-                    member, sessionId, afk, afk ? 0f : Time.unscaledTime + awaySeconds));
+                    member, sessionId, isOnline, isOnline ? 0f : Time.unscaledTime + reservedSeconds));
             }
 
             // A different party id clears all vitals, closes any open ready-check prompt and drops

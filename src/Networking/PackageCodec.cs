@@ -301,9 +301,9 @@ internal static class PackageCodec
         int petitions = pkg.ReadInt();
         int petitionsNeeded = pkg.ReadInt();
         bool ownPetition = pkg.ReadBool();
-        // Only the low five bits are kept, so a sender's higher flags are dropped. For example, 37
-        // reads as 5.
-        var criteria = (PetitionCriteria)(pkg.ReadInt() & 31);
+        // Only the five known flags (All) are kept, so a sender's higher flags are dropped. For
+        // example, 37 reads as 5.
+        var criteria = (PetitionCriteria)(pkg.ReadInt() & (int)PetitionCriteria.All);
         long memberFrom = pkg.ReadLong();
         long longEnoughFrom = pkg.ReadLong();
         int candidateCount = pkg.ReadInt();

@@ -388,11 +388,9 @@ namespace SocialSystem.Testing
 
         private static void SetVitals(VirtualCharacter character, string[] args)
         {
-            NumberStyles numberStyle = NumberStyles.Float;
-            IFormatProvider culture = CultureInfo.InvariantCulture;
             // Parsed with the invariant culture, so "50.5" reads the same on any system locale.
             // The 0-100 range is not checked here.
-            if (args.Length < 3 || !float.TryParse(args[2], numberStyle, culture, out float health))
+            if (args.Length < 3 || !float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float health))
             {
                 VirtualCharacters.Print($"Usage: socialsystem_fake vitals {character.Character.Name} <health 0-100>");
                 return;
