@@ -57,8 +57,7 @@ namespace SocialSystem.UI
         {
             if (Chat.instance != null)
             {
-                // This is the same colour as GuildColor.
-                Chat.instance.AddString($"<color=#a8e0a0>{line}</color>");
+                Chat.instance.AddString($"<color={GuildColor}>{line}</color>");
             }
         }
     }

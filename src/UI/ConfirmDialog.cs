@@ -29,7 +29,7 @@ namespace SocialSystem.UI
 
         public bool IsOpen => _frame.IsOpen;
 
-        public static ConfirmDialog Build(Transform windowRoot, float width = 420f)
+        public static ConfirmDialog Build(Transform windowRoot, float width = DialogFrame.DefaultWidth)
         {
             var frame = DialogFrame.Build(windowRoot, "ConfirmDialog", 230f, width);
             var message = SocialUiFactory.CreateText(frame.Panel, "Message", string.Empty, 18, Color.white,

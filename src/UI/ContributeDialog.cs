@@ -66,7 +66,7 @@ namespace SocialSystem.UI
             }
             if (group != null)
             {
-                group.m_groupPriority = 6;
+                group.m_groupPriority = WindowGamepad.DialogGroupPriority;
                 UIGamePad accept = Array.Find(root.GetComponentsInChildren<UIGamePad>(true),
                     pad => pad.m_zinputKey == "JoyButtonA");
                 // Gamepad focus starts on the element carrying the JoyButtonA hint, when there is
@@ -95,9 +95,9 @@ namespace SocialSystem.UI
 
         public void Open(int coins, Action<int> onContribute)
         {
-            // The slider maximum stays within 1..31968: zero or negative coins still give 1, and
+            // The slider maximum stays within Min..Max: zero or negative coins still give 1, and
             // 50000 coins give 31968.
-            int max = Mathf.Clamp(coins, 1, 31968);
+            int max = Mathf.Clamp(coins, GuildContributions.Min, GuildContributions.Max);
             _onContribute = onContribute;
             // The step is taken from the clamped maximum, not the raw coin count.
             _step = GuildContributions.StepFor(max);

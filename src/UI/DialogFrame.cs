@@ -60,7 +60,7 @@ namespace SocialSystem.UI
 
             // Своя группа UIGroupHandler: геймпадная навигация Valheim работает внутри диалога.
             UIGroupHandler group = root.AddComponent<UIGroupHandler>();
-            group.m_groupPriority = 6;
+            group.m_groupPriority = WindowGamepad.DialogGroupPriority;
             // Show only activates the root; the navigation group stays off until SetGroupActive
             // turns it on.
             group.SetActive(false);

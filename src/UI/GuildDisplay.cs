@@ -81,7 +81,7 @@ namespace SocialSystem.UI
             // gives 1); after that a date is shown.
             long ago = Math.Max(0, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - unixSeconds);
             if (ago < 3600) return SocialLocalization.Format("socialsystem_ui_last_seen_minutes", Math.Max(1, ago / 60));
-            return ago < 48 * 3600 ? SocialLocalization.Format("socialsystem_ui_last_seen_hours", ago / 3600) : Date(unixSeconds);
+            return ago < HoursLimit * 3600 ? SocialLocalization.Format("socialsystem_ui_last_seen_hours", ago / 3600) : Date(unixSeconds);
         }
 
         public static string TimeLeft(long untilUnix)
@@ -89,7 +89,7 @@ namespace SocialSystem.UI
             // Hours round up: 1 s left shows 1, 3601 s shows 2, and a passed deadline shows 0.
             // From 48 hours on, the end date is shown.
             long left = Math.Max(0, untilUnix - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            return left < 48 * 3600
+            return left < HoursLimit * 3600
                 ? SocialLocalization.Format("socialsystem_ui_time_left_hours", (left + 3599) / 3600)
                 : SocialLocalization.Format("socialsystem_ui_until_date", Date(untilUnix));
         }

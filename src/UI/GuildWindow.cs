@@ -89,7 +89,7 @@ namespace SocialSystem.UI
         protected override void OnOpening()
         {
             // Every opening starts on the general page, whatever page was showing before.
-            _tab = 0;
+            _tab = GuildWindowView.GeneralTab;
             WindowDocking.Dock(View.RootRect, ref _dockedPosition, WindowDocking.GuildPosition(GuildWindowView.Size));
         }
 
@@ -190,21 +190,21 @@ namespace SocialSystem.UI
             if (guild.InGuild)
             {
                 var elections = SocialConfig.GuildElectionsEnabled;
-                view.ViewTabs.SetVisible(2, elections);
+                view.ViewTabs.SetVisible(GuildWindowView.ElectionTab, elections);
                 // The election tab is hidden when elections are off. A page index still pointing
                 // at it falls back to the general page, so the window is never left blank.
-                if (!elections && _tab == 2) _tab = 0;
+                if (!elections && _tab == GuildWindowView.ElectionTab) _tab = GuildWindowView.GeneralTab;
 
                 view.Layout(true, _tab);
                 switch (_tab)
                 {
-                    case 0:
+                    case GuildWindowView.GeneralTab:
                         RefreshGeneral(guild);
                         break;
-                    case 1:
+                    case GuildWindowView.MembersTab:
                         RefreshMembers(client);
                         break;
-                    case 2:
+                    case GuildWindowView.ElectionTab:
                         RefreshElection(client);
                         break;
                 }
@@ -219,7 +219,7 @@ namespace SocialSystem.UI
             {
                 // Someone without a guild has no pages. Resetting the index means a newly joined
                 // player lands on the general page.
-                _tab = 0;
+                _tab = GuildWindowView.GeneralTab;
                 RefreshInvites(guild);
             }
 
@@ -237,7 +237,7 @@ namespace SocialSystem.UI
         /// <summary>The guildless page: invitations, and founding through <see cref="OnAction" />.</summary>
         private void RefreshInvites(GuildClient guild)
         {
-            View.Layout(false, 1);
+            View.Layout(false, GuildWindowView.MembersTab);
             View.LayoutMembers(false, false);
             View.ListHeader.text = SocialLocalization.T("socialsystem_ui_guild_invites_header");
             SocialListRenderer.RenderGuildInvites(View.List.Content, guild.Invites,
@@ -407,8 +407,7 @@ namespace SocialSystem.UI
 
             // 3 petitions of 5 needed give 0.6. A target of 0 gives an empty bar instead of a
             // division by zero.
-            var r = of > 0 ? count / (float)of : 0f;
-            SocialUiFactory.SetBarFill(tally.Bar, r);
+            SocialUiFactory.SetBarFill(tally.Bar, of > 0 ? count / (float)of : 0f);
             tally.Value.text = SocialLocalization.Format("socialsystem_ui_guild_progress", count, of);
         }
 
@@ -438,7 +437,7 @@ namespace SocialSystem.UI
                     SetCriterion(ref shown, SocialLocalization.T("socialsystem_ui_guild_election_criterion_rest"),
                         (criteria & PetitionCriteria.NotResting) != 0, 0);
                     SetCriterion(ref shown,
-                        SocialLocalization.Format("socialsystem_ui_guild_election_criterion_voters", 2),
+                        SocialLocalization.Format("socialsystem_ui_guild_election_criterion_voters", GuildElections.MinPetitions),
                         (criteria & PetitionCriteria.EnoughVoters) != 0, 0);
                     break;
                 case ElectionPhase.Candidacy:
@@ -629,13 +628,13 @@ namespace SocialSystem.UI
             var caption = cost > 0
                 ? SocialLocalization.Format("socialsystem_ui_guild_create_cost", cost)
                 : SocialLocalization.T("socialsystem_ui_guild_create");
-            View.TextDialog.Open(SocialLocalization.T("socialsystem_ui_guild_name_title"), string.Empty, 24,
+            View.TextDialog.Open(SocialLocalization.T("socialsystem_ui_guild_name_title"), string.Empty, GuildRules.NameMax,
                 false, caption, null, name =>
                 {
                     // An invalid name only shows a notification. Create is never called, and the
                     // player has to reopen the dialog.
                     if (GuildRules.ValidateName(name) != GuildResult.Ok)
-                        Notifications.Show("socialsystem_msg_guild_name_invalid", 3, 24);
+                        Notifications.Show("socialsystem_msg_guild_name_invalid", GuildRules.NameMin, GuildRules.NameMax);
                     else SocialClient.Instance.Guild.Create(name);
                 });
         }
@@ -647,7 +646,7 @@ namespace SocialSystem.UI
             // message.
             if (!guild.CanEditMessage) return;
             View.TextDialog.Open(SocialLocalization.T("socialsystem_ui_guild_message_title"), guild.Guild.Message,
-                200, true,
+                GuildRules.MessageMax, true,
                 SocialLocalization.T("socialsystem_ui_save"), SocialLocalization.T("socialsystem_ui_guild_message_placeholder"),
                 guild.SetMessage);
         }

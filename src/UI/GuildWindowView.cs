@@ -246,8 +246,7 @@ namespace SocialSystem.UI
         private static void BuildTabs(GuildWindowView view, Transform root)
         {
             view._tabsRoot = SocialUiFactory.CreatePage(root, "Tabs");
-            var transform = view._tabsRoot.transform;
-            view.ViewTabs = ValheimTabs.Build(transform, new Vector2(Margin, TabsTop), ContentWidth,
+            view.ViewTabs = ValheimTabs.Build(view._tabsRoot.transform, new Vector2(Margin, TabsTop), ContentWidth,
                 "socialsystem_ui_guild_tab_general", "socialsystem_ui_guild_tab_members", "socialsystem_ui_guild_tab_election");
         }
 
@@ -257,7 +256,7 @@ namespace SocialSystem.UI
             var page = view._generalPage.transform;
             BuildHead(view, page);
 
-            view._factsPanel = (RectTransform)CreatePanel(page, "Facts").rectTransform;
+            view._factsPanel = CreatePanel(page, "Facts").rectTransform;
             view.Founded = Fact.Build(view._factsPanel, "Founded");
             view.Jarl = Fact.Build(view._factsPanel, "Jarl");
             view.Election = Fact.Build(view._factsPanel, "Election");
@@ -289,7 +288,7 @@ namespace SocialSystem.UI
 
         private static void BuildHead(GuildWindowView view, Transform page)
         {
-            view._head = (RectTransform)CreatePanel(page, "Head").rectTransform;
+            view._head = CreatePanel(page, "Head").rectTransform;
             var head = view._head.transform;
             view.GuildName = SocialUiFactory.CreateText(head, "Name", string.Empty, 20, Color.white, TextAnchor.MiddleLeft,
                 SocialUiFactory.TopLeft, new Vector2(HeadPadding, -8f), new Vector2(NameWidth, 26f));
@@ -333,7 +332,7 @@ namespace SocialSystem.UI
             var page = view._electionPage.transform;
 
             // One strip of the cycle; `ShowStep` brightens the step in progress.
-            view._stepsPanel = (RectTransform)CreatePanel(page, "Steps").rectTransform;
+            view._stepsPanel = CreatePanel(page, "Steps").rectTransform;
             view._steps = new Text[StepCount];
             for (int i = 0; i < view._steps.Length; i++)
             {
@@ -353,7 +352,7 @@ namespace SocialSystem.UI
                 SocialUiFactory.TopCenter, new Vector2(0f, -FactPadding - StepHeight), new Vector2(ContentWidth - FactPadding * 4f, ElectionLineHeight));
 
             // Result rows with the turnout line, or the unopposed note.
-            view._resultPanel = (RectTransform)CreatePanel(page, "Result").rectTransform;
+            view._resultPanel = CreatePanel(page, "Result").rectTransform;
             view.ResultRows = new Fact[MaxResultRows];
             for (int i = 0; i < view.ResultRows.Length; i++)
             {
@@ -367,13 +366,13 @@ namespace SocialSystem.UI
             view.ResultUnopposed = SocialUiFactory.CreateText(view._resultPanel, "Unopposed", string.Empty, ElectionLineFontSize, Color.white, TextAnchor.MiddleLeft,
                 SocialUiFactory.TopLeft, Vector2.zero, new Vector2(ContentWidth - FactPadding * 4f, FactHeight));
 
-            view._electionFactsPanel = (RectTransform)CreatePanel(page, "ElectionFacts").rectTransform;
+            view._electionFactsPanel = CreatePanel(page, "ElectionFacts").rectTransform;
             view.ElectionJarl = Fact.Build(view._electionFactsPanel, "Jarl");
             view.ElectionVoters = Fact.Build(view._electionFactsPanel, "Voters");
             view.ElectionTally = Fact.Build(view._electionFactsPanel, "Tally", withBar: true);
             view._electionFacts = new[] { view.ElectionJarl, view.ElectionVoters, view.ElectionTally };
 
-            view._criteriaPanel = (RectTransform)CreatePanel(page, "Criteria").rectTransform;
+            view._criteriaPanel = CreatePanel(page, "Criteria").rectTransform;
             view.CriteriaHead = SocialUiFactory.CreateText(view._criteriaPanel, "Head", string.Empty, CriterionFontSize, SocialUiFactory.MutedTextColor, TextAnchor.MiddleLeft,
                 SocialUiFactory.TopLeft, new Vector2(FactPadding * 2f, -FactPadding), new Vector2(ContentWidth - FactPadding * 4f, FactHeight));
             SocialUiFactory.ShrinkToFit(view.CriteriaHead);

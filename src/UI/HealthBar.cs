@@ -257,9 +257,9 @@ namespace SocialSystem.UI
                 Object.Destroy(anim);
             }
 
-            foreach (TMP_Text number in copy.GetComponentsInChildren<TMP_Text>(true))
+            foreach (TMP_Text text in copy.GetComponentsInChildren<TMP_Text>(true))
             {
-                number.enabled = false;
+                text.enabled = false;
             }
 
             foreach (CanvasGroup group in copy.GetComponentsInChildren<CanvasGroup>(true))

@@ -51,9 +51,9 @@ namespace SocialSystem.UI
             rt.anchoredPosition = pos;
 
             // Each part is set only if its path exists; a missing part keeps the prefab's content.
-            Image iconImage = ((Transform)rt).Find("UnlockMessage/icon_bkg/UnlockIcon")?.GetComponent<Image>();
-            TMP_Text titleText = ((Transform)rt).Find("UnlockMessage/UnlockTitle")?.GetComponent<TMP_Text>();
-            TMP_Text descriptionText = ((Transform)rt).Find("UnlockMessage/UnlockDescription")?.GetComponent<TMP_Text>();
+            Image iconImage = rt.Find("UnlockMessage/icon_bkg/UnlockIcon")?.GetComponent<Image>();
+            TMP_Text titleText = rt.Find("UnlockMessage/UnlockTitle")?.GetComponent<TMP_Text>();
+            TMP_Text descriptionText = rt.Find("UnlockMessage/UnlockDescription")?.GetComponent<TMP_Text>();
 
             if (iconImage != null)
             {

@@ -40,7 +40,7 @@ namespace SocialSystem.UI
             _listWidth = listWidth;
         }
 
-        public static NameInputDialog Build(Transform windowRoot, float width = 420f)
+        public static NameInputDialog Build(Transform windowRoot, float width = DialogFrame.DefaultWidth)
         {
             DialogFrame frame = DialogFrame.Build(windowRoot, "NameDialog", PlainHeight, width);
 
@@ -124,7 +124,7 @@ namespace SocialSystem.UI
         /// <summary>
         /// Each row is 46 high, plus 12 of padding.
         /// </summary>
-        private static float ListHeight(int rows) => rows * 46f + 12f;
+        private static float ListHeight(int rows) => rows * SocialListRenderer.RowHeight + 12f;
 
         // The rows become the gamepad chain; the first one is the default selection.
         private void LinkRows(bool withList)

@@ -123,7 +123,7 @@ namespace SocialSystem.UI
             _root.anchorMax = SocialUiFactory.MiddleLeft;
             _root.pivot = SocialUiFactory.TopLeft;
             // Zero height: the top-left pivot lets the frames hang downward from the anchor.
-            _root.sizeDelta = new Vector2(256f, 0f);
+            _root.sizeDelta = new Vector2(PartyMemberView.Width, 0f);
 
             return true;
         }
@@ -150,7 +150,7 @@ namespace SocialSystem.UI
             GameObject go = new GameObject("Member_" + index, typeof(RectTransform));
             go.transform.SetParent(_root, false);
             // Worked example: frame 2 sits at y = -2 × (46 + 4) = -100.
-            SocialUiFactory.Place(go, SocialUiFactory.TopLeft, new Vector2(0f, -index * (FrameHeight + FrameSpacing)), new Vector2(256f, FrameHeight));
+            SocialUiFactory.Place(go, SocialUiFactory.TopLeft, new Vector2(0f, -index * (FrameHeight + FrameSpacing)), new Vector2(PartyMemberView.Width, FrameHeight));
 
             return new Frame
             {

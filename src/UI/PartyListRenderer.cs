@@ -38,8 +38,8 @@ namespace SocialSystem.UI
                 return;
             }
 
-            long sessionId = SocialClient.LocalPlayerId;
-            bool isLeader = party.IsLeader(sessionId);
+            long localPlayerId = SocialClient.LocalPlayerId;
+            bool isLeader = party.IsLeader(localPlayerId);
 
             // 0 is passed here, and the own row is told apart below by comparing ids.
             party.CopyMembersLeaderFirst(Members, 0);
@@ -47,9 +47,9 @@ namespace SocialSystem.UI
             foreach (PartyMemberInfo member in Members)
             {
                 CharacterRef character = member.Character;
-                bool isSelf = character.PlayerId == sessionId;
+                bool isSelf = character.PlayerId == localPlayerId;
 
-                RectTransform row = SocialUiFactory.CreateRow(content, "Member_" + character.PlayerId, 46f);
+                RectTransform row = SocialUiFactory.CreateRow(content, "Member_" + character.PlayerId, PartyMemberView.Height);
                 PartyMemberView view = PartyMemberView.Create(row, false);
 
                 // Only the display text gets the suffix; the context menu and actions still use
@@ -100,7 +100,7 @@ namespace SocialSystem.UI
 
         private static void AddFreeSlot(RectTransform content, int slot)
         {
-            RectTransform row = SocialUiFactory.CreateRow(content, "Slot_" + slot, 46f);
+            RectTransform row = SocialUiFactory.CreateRow(content, "Slot_" + slot, PartyMemberView.Height);
             Image image = row.GetComponent<Image>();
 
             Color color = image.color;

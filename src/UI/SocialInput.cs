@@ -91,8 +91,7 @@ internal static class SocialInput
         }
 
         // An open social window accepts the toggle even when the player takes no input.
-        bool socialWindowContext = WindowInput.AnyWindowOpen;
-        return socialWindowContext
+        return WindowInput.AnyWindowOpen
             || (player.TakeInput() && !Hud.InRadial() && !Hud.IsPieceSelectionVisible());
     }
 }

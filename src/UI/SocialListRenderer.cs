@@ -319,7 +319,7 @@ internal static class SocialListRenderer
             // Rows are named by index, so repeated names still get distinct rows.
             RectTransform row = CreateCharacterRow(content, "Player_" + i, name, PresenceStatus.Online, Color.white,
                 null, Appearance.None,
-                textWidth: rowWidth - TextLeft - RankIconSize - 16f);
+                textWidth: rowWidth - TextLeft - MarkSize - 16f);
             GameObject mark = AddCheckMark(row, AvatarLeft);
             mark.SetActive(false);
             RowInteraction.AttachPick(row, () =>
@@ -361,7 +361,7 @@ internal static class SocialListRenderer
         RectTransform row = CreateNameRow(content, rowName, name, status, nameColor, hasDetail, appearance, 0, textWidth);
         if (hasDetail)
         {
-            SocialUiFactory.CreateText(row, "Detail", detail, 13, SocialUiFactory.MutedTextColor, TextAnchor.MiddleLeft,
+            SocialUiFactory.CreateText(row, "Detail", detail, SocialUiFactory.DetailFontSize, SocialUiFactory.MutedTextColor, TextAnchor.MiddleLeft,
                 SocialUiFactory.MiddleLeft, new Vector2(TextLeft, DetailTop), new Vector2(textWidth, DetailHeight));
         }
         return row;
@@ -376,7 +376,7 @@ internal static class SocialListRenderer
         RectTransform row = CreateNameRow(content, rowName, name, status, nameColor, hasDetail, appearance, prestige, textWidth);
         if (hasDetail)
         {
-            DetailLine.Create(row, new Vector2(TextLeft, DetailTop), textWidth, DetailHeight, 13).Set(level, place);
+            DetailLine.Create(row, new Vector2(TextLeft, DetailTop), textWidth, DetailHeight, SocialUiFactory.DetailFontSize).Set(level, place);
         }
         return row;
     }

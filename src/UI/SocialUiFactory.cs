@@ -125,7 +125,7 @@ namespace SocialSystem.UI
             rt.anchorMax = Vector2.one;
             // Zero offsets with anchors from 0 to 1 make the rect fill its parent exactly and
             // follow it when the parent resizes.
-            rt.pivot = new Vector2(0.5f, 0.5f);
+            rt.pivot = Center;
             rt.offsetMin = Vector2.zero;
             rt.offsetMax = Vector2.zero;
         }
@@ -342,7 +342,7 @@ namespace SocialSystem.UI
             RectTransform fillRt = fill.rectTransform;
             // With a left pivot and zero offsets, the fill covers exactly its anchor range.
             // SetBarFill can then size it through anchorMax.x alone.
-            fillRt.pivot = new Vector2(0f, 0.5f);
+            fillRt.pivot = MiddleLeft;
             fillRt.anchorMin = Vector2.zero;
             fillRt.anchorMax = Vector2.one;
             fillRt.offsetMin = Vector2.zero;
@@ -440,7 +440,7 @@ namespace SocialSystem.UI
             layout.spacing = 0f;
             // The right padding is ListPadding + ScrollbarWidth (6 + 8 = 14), which keeps rows
             // clear of the scrollbar handle. The other sides get 6.
-            layout.padding = new RectOffset((int)SocialUiFactory.ListPadding, (int)(SocialUiFactory.ListPadding + SocialUiFactory.ScrollbarWidth), (int)SocialUiFactory.ListPadding, (int)SocialUiFactory.ListPadding);
+            layout.padding = new RectOffset(SocialUiFactory.ListPadding, (int)(SocialUiFactory.ListPadding + SocialUiFactory.ScrollbarWidth), SocialUiFactory.ListPadding, SocialUiFactory.ListPadding);
 
             // Mouse-wheel scrolling at the game's usual speed.
             root.AddComponent<VanillaScrollSpeed>();

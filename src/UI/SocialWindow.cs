@@ -216,10 +216,10 @@ namespace SocialSystem.UI
                 Selectable first = null;
                 foreach (Button option in View.StatusOptions)
                 {
-                    Selectable opened = navigation.AddLine(option);
+                    Selectable placed = navigation.AddLine(option);
                     // The first option that AddLine accepts becomes the default. Options it
                     // returns null for do not count.
-                    if (first == null) { first = opened; }
+                    if (first == null) { first = placed; }
                 }
                 return first;
             }

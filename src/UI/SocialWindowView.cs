@@ -50,7 +50,7 @@ namespace SocialSystem.UI
         /// rows tall.
         /// </summary>
         private const float MaxVisibleRequests = 2f;
-        private const float ConversationHeaderHeight = 44f;
+        private const float SummaryAvatarSize = 44f;
         private const float ConversationTextLeft = 92f;
         private const float ConversationTextRight = 280f;
         private const float ConversationDetailTop = -146f;
@@ -155,7 +155,7 @@ namespace SocialSystem.UI
                 SocialUiFactory.RoundedPanelSprite, false).transform;
 
             view.SummaryAvatar = AvatarView.Create(summary,
-                SocialUiFactory.MiddleLeft, new Vector2(8f, 0f), ConversationHeaderHeight);
+                SocialUiFactory.MiddleLeft, new Vector2(8f, 0f), SummaryAvatarSize);
             view.SummaryName = SocialUiFactory.CreateText(summary, "Name", string.Empty, 18,
                 Color.white, TextAnchor.MiddleLeft, SocialUiFactory.MiddleLeft,
                 new Vector2(SummaryTextLeft, 10f), new Vector2(SummaryTextWidth, 24f));
@@ -264,7 +264,7 @@ namespace SocialSystem.UI
         /// each part.
         /// </summary>
         private static Text CreateConversationPart(Transform page, string name) =>
-            SocialUiFactory.CreateText(page, name, string.Empty, 13,
+            SocialUiFactory.CreateText(page, name, string.Empty, SocialUiFactory.DetailFontSize,
                 SocialUiFactory.MutedTextColor, TextAnchor.MiddleLeft, SocialUiFactory.TopLeft,
                 new Vector2(ConversationTextLeft, ConversationDetailTop),
                 new Vector2(ConversationTextRight - ConversationTextLeft, ConversationDetailHeight));

@@ -27,7 +27,7 @@ namespace SocialSystem.UI
             _fieldWidth = fieldWidth;
         }
 
-        public static TextInputDialog Build(Transform windowRoot, float width = 420f)
+        public static TextInputDialog Build(Transform windowRoot, float width = DialogFrame.DefaultWidth)
         {
             DialogFrame frame = DialogFrame.Build(windowRoot, "TextDialog", SingleLineHeight, width);
             // 30 on each side: the default 420 gives a 360-wide field.

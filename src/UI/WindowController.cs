@@ -439,7 +439,7 @@ namespace SocialSystem.UI
             // The group starts inactive. UpdateGamepad turns it on only while the window is
             // visible and focused.
             _group = View.Root.AddComponent<UIGroupHandler>();
-            _group.m_groupPriority = 5;
+            _group.m_groupPriority = WindowGamepad.WindowGroupPriority;
             _group.SetActive(false);
             // Built hidden. Open shows it only after the gamepad and cursor state are set.
             View.Root.SetActive(false);

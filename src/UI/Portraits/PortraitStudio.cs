@@ -150,7 +150,7 @@ namespace SocialSystem.UI.Portraits
             // Done again here, so the visuals Dress added to the model also land on the camera's
             // only layer.
             SetLayer(_model.transform);
-            Quaternion look = Quaternion.Euler(0f, 205f, 0f);
+            Quaternion look = Quaternion.Euler(0f, 180f + CameraYaw, 0f);
             Vector3 aim = _head.position + HeadCenterOffset;
             // The camera sits CameraDistance back along its view direction from the aim point, so
             // the head point is centred.
@@ -301,18 +301,16 @@ namespace SocialSystem.UI.Portraits
             _rig.transform.position = Stage;
 
             // The clone is made with network init switched off, so it never registers as a networked object.
-            bool guard = ZNetView.m_forceDisableInit;
+            bool forceDisableInit = ZNetView.m_forceDisableInit;
             ZNetView.m_forceDisableInit = true;
             try
             {
                 _model = UnityEngine.Object.Instantiate(prefab, Stage, Quaternion.identity, _rig.transform);
             }
-            finally { ZNetView.m_forceDisableInit = guard; }
+            finally { ZNetView.m_forceDisableInit = forceDisableInit; }
 
             // The clone still lists itself among the world's players and characters; take it back out.
             Player player = _model.GetComponent<Player>();
-            // Taken out of the static lists, so the clone is not counted among the world's players
-            // and characters.
             Player.s_players.Remove(player);
             Character.s_characters.Remove(player);
 
