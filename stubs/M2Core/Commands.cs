@@ -39,11 +39,10 @@ namespace M2Core.Commands
         {
             foreach (ModCommand command in commands)
             {
-                ModCommand c = command;
-                new Terminal.ConsoleCommand(c.Name, c.Help,
-                    args => c.Run(new CommandInput(args.Args.Skip(1).ToArray(), args.FullLine, args.Context)),
-                    isCheat: c.IsCheat,
-                    optionsFetcher: () => c.Options() ?? new List<string>());
+                new Terminal.ConsoleCommand(command.Name, command.Help,
+                    args => command.Run(new CommandInput(args.Args.Skip(1).ToArray(), args.FullLine, args.Context)),
+                    isCheat: command.IsCheat,
+                    optionsFetcher: () => command.Options() ?? new List<string>());
             }
         }
     }

@@ -233,8 +233,7 @@ namespace M2Core.UI
                 colors.highlightedColor = colors.selectedColor = colors.pressedColor = style.HighlightColor;
                 button.colors = colors;
                 button.interactable = item.Enabled;
-                UiMenuItem chosen = item;
-                button.onClick.AddListener(() => Choose(chosen));
+                button.onClick.AddListener(() => Choose(item));
 
                 Text label = UiText.Create(row, item.Label, UiPlacement.Center(new Vector2(style.Width, style.ItemHeight)),
                     item.Enabled ? textStyle : textStyle.WithColor(style.DisabledTextColor));

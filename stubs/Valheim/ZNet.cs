@@ -245,8 +245,7 @@ public class ZNet : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        var bytes = Guid.NewGuid().ToByteArray();
-        s_uid = Math.Abs(BitConverter.ToInt64(bytes, 0)) | 1;
+        s_uid = Math.Abs(BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0)) | 1;
         new ZDOMan(s_uid);
         if (s_isServer)
         {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // K1-K2 settings and server sync, L1 translations, T1-T4 test characters.
+    // Settings and server sync, translations and test characters.
     public class ConfigTests
     {
         private static string ConfigFile(string dir) => Path.Combine(dir, "BepInEx", "config", "M2Valheim.SocialSystem.cfg");

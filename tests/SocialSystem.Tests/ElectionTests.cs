@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // E1-E5 (elections) and C1-C4 (contributions, levels, crown), run from the host as a user does.
+    // Elections, and contributions, levels and the crown, run from the host as a user does.
     public class ElectionTests
     {
         private const string Guilds = ":config 3 - Guilds/";
@@ -34,7 +34,7 @@ namespace SocialSystem.Tests
             long uid;
             using (var stream = File.OpenRead(path)) book = GuildFile.Read(stream, out uid);
             foreach (var guild in book.Guilds)
-                if (guild.Election != null) guild.Election.PhaseStartedAt -= 86400;
+                if (guild.Election != null) guild.Election.PhaseStartedAt -= GuildSettings.SecondsPerDay;
             using (var stream = File.Create(path)) GuildFile.Write(stream, book, uid);
         }
 

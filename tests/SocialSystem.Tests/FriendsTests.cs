@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // F1-F4, P1-P4, D1-D4, X3-X5: friends, presence and direct messages, played through the host.
+    // Friends, presence and direct messages, played through the host.
     public class FriendsTests
     {
         private const string Online = "#73D959", Away = "#F2B840", Invisible = "#8CA8D1", Offline = "#737373";

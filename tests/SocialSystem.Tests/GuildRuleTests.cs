@@ -7,7 +7,7 @@ namespace SocialSystem.Tests
     // The guild book's rules that no host test reaches: invitations, ranks, leaving, contributions and elections.
     public class GuildRuleTests
     {
-        private const long Day = 86400;
+        private const long Day = GuildSettings.SecondsPerDay;
         private static readonly GuildSettings Settings = new GuildSettings(7, 7, 2, true, 1000, ElectionSettings.Default);
 
         private static GuildBook BookWith(out Guild guild, int members)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // G1-G14, X1-X2: guilds, the admin command and the guild file, run from the host as a user does.
+    // Guilds, the admin command and the guild file, run from the host as a user does.
     public class GuildTests
     {
         private static string Fake(string who, string action) => $":console socialsystem_fake guild {who} {action}";

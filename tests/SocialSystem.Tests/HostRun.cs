@@ -32,9 +32,10 @@ namespace SocialSystem.Tests
             return output.Result;
         }
 
-        /// <summary>A new world with cheats on and the given test characters online.</summary>
+        /// <summary>The lines run in a new world, played as Ann.</summary>
         public static string Run(params string[] lines) => Run(NewDir(), "Ann", lines);
 
+        /// <summary>Cheats on and the given test characters online, then the lines.</summary>
         public static string[] WithFakes(string[] names, params string[] lines)
         {
             var all = new System.Collections.Generic.List<string> { ":console devcommands" };

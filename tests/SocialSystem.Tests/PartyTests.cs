@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // PA1-PA11, R1-R3 and H1-H8 run from the start command, plus the invite filter's rules.
+    // Parties, ready checks and the party HUD, run from the start command, plus the invite filter's rules.
     public class PartyTests
     {
         private static string Fake(string args) => ":console socialsystem_fake " + args;

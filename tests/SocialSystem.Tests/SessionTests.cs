@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // S1-S3: the session starts on spawn, requests cross the loopback, quitting saves and ends it.
+    // The session starts on spawn, requests cross the loopback, quitting saves and ends it.
     public class SessionTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SocialSystem.Tests
 {
-    // W1-W8: the windows' shell from the start command: keys and controller bindings, Escape and B,
+    // The windows' shell from the start command: keys and controller bindings, Escape and B,
     // row menus and dialogs, the yes/no queue, input kept from the game, gamepad and the name picker.
     public class WindowTests
     {
