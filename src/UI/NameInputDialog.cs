@@ -82,7 +82,7 @@ namespace SocialSystem.UI
                 int rows = Mathf.Clamp(_names.Count, 1, MaxVisibleRows);
 
                 SocialUiFactory.Place(_list.Root, SocialUiFactory.TopCenter, new Vector2(0f, ListTop), new Vector2(_listWidth, ListHeight(rows)));
-                SocialListRenderer.RenderPlayers(_list.Content, _names, _listWidth - 20f, SetMarked);
+                SocialListRenderer.RenderPlayers(_list.Content, _names, _listWidth - SocialUiFactory.ListInsetWidth, SetMarked);
                 _list.Content.anchoredPosition = Vector2.zero;
 
                 // Tracks the list's number of rows, which is fixed at open.
@@ -124,7 +124,7 @@ namespace SocialSystem.UI
         /// <summary>
         /// Each row is 46 high, plus 12 of padding.
         /// </summary>
-        private static float ListHeight(int rows) => rows * SocialListRenderer.RowHeight + 12f;
+        private static float ListHeight(int rows) => rows * SocialListRenderer.RowHeight + SocialUiFactory.ListInsetHeight;
 
         // The rows become the gamepad chain; the first one is the default selection.
         private void LinkRows(bool withList)
