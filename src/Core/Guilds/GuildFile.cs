@@ -108,7 +108,7 @@ namespace SocialSystem.Core.Guilds
                         throw new InvalidDataException("not a guild file");
                     }
                     int version = reader.ReadInt32();
-                    if (!(version == Version))
+                    if (version != Version)
                     {
                         throw new InvalidDataException($"unknown guild file version {version}");
                     }
