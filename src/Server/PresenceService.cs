@@ -129,6 +129,6 @@ internal sealed class PresenceService
         });
     }
 
-    // -1 stays as the "unknown" sentinel; larger values are capped.
-    private static int SanitizeLevel(int raw) => raw < 0 ? -1 : Math.Min(raw, 100000);
+    // Negative values become UnknownLevel; larger values are capped.
+    private static int SanitizeLevel(int raw) => raw < 0 ? PresenceInfo.UnknownLevel : Math.Min(raw, 100000);
 }

@@ -31,8 +31,8 @@ internal sealed class ServerSession
     public PresenceInfo PublishedPresence { get; set; } = PresenceInfo.Offline;
 
     /// <summary>Progression reported for a virtual session, which has no character to read.</summary>
-    public int VirtualLevel { get; set; } = -1;
-    public int VirtualPrestige { get; set; } = -1;
+    public int VirtualLevel { get; set; } = PresenceInfo.UnknownLevel;
+    public int VirtualPrestige { get; set; } = PresenceInfo.UnknownLevel;
 
     /// <summary>Appearance reported for a virtual session.</summary>
     public Appearance VirtualAppearance { get; set; } = Appearance.None;
@@ -41,8 +41,8 @@ internal sealed class ServerSession
     public float LastContributionAt { get; set; } = float.NegativeInfinity;
 
     /// <summary>Cached so a missing/corrupt ZDO does not clear a value that was correct a moment ago.</summary>
-    private int _lastLevel = -1;
-    private int _lastPrestige = -1;
+    private int _lastLevel = PresenceInfo.UnknownLevel;
+    private int _lastPrestige = PresenceInfo.UnknownLevel;
     private Appearance _lastAppearance = Appearance.None;
 
     private ServerSession(long sessionId, SessionKind kind, ZNetPeer peer, CharacterRef character, Action<ZPackage> virtualReceiver, Func<Vector3> virtualPosition)

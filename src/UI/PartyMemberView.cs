@@ -43,7 +43,7 @@ namespace SocialSystem.UI
         private float _reservedUntil;
         private string _avatarName;
         private PresenceStatus _avatarStatus;
-        private int _avatarPrestige = -1;
+        private int _avatarPrestige = PresenceInfo.UnknownLevel;
         private Color _nameColor = Color.white;
         /// <summary>
         /// Starts true to match the built state (health bar shown, reservation hidden), because
